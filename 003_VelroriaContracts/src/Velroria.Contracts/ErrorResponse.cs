@@ -1,0 +1,3 @@
+namespace Velroria.Contracts;
+
+public sealed record ErrorResponse(string Code, string Message);

@@ -1,0 +1,3 @@
+namespace Velroria.Contracts;
+
+public sealed record Page<T>(IReadOnlyList<T> Items, int Total, int Skip, int Take);

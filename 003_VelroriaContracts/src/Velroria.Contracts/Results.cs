@@ -1,0 +1,3 @@
+namespace Velroria.Contracts;
+
+public sealed record AscAppDto(string Id, string Name, string BundleId);

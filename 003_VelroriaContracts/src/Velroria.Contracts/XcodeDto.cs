@@ -1,0 +1,3 @@
+namespace Velroria.Contracts;
+
+public sealed record CompileIssue(string? File, int? Line, int? Column, string? Severity, string Message);

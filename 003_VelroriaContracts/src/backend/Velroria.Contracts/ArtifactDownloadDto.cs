@@ -1,0 +1,9 @@
+using System;
+
+namespace Velroria.Contracts;
+
+public sealed record ArtifactDownloadDto(
+    string Url,
+    DateTimeOffset ExpiresAt,
+    long? SizeBytes,
+    string? Sha256);

@@ -1,0 +1,7 @@
+namespace Velroria.Contracts;
+
+public sealed record CreditPackDto(
+    string PackId,
+    string Label,
+    decimal Dollars,
+    decimal BuildMinutes = 0);
