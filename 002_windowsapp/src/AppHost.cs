@@ -41,13 +41,13 @@ internal static class AppHost
     {
         switch (stage)
         {
-            case AccountStage.SignIn:
+            case AccountStage.SignedOut:
                 await ShowSignInDialogAsync(root);
                 break;
-            case AccountStage.ConnectAccount:
+            case AccountStage.Offline:
                 NotifyAccountChanged();
                 break;
-            case AccountStage.ApiKeys:
+            case AccountStage.NeedsKey:
                 Forward(frame, typeof(ApiKeyPage));
                 break;
             default:

@@ -35,7 +35,7 @@ public sealed partial class ProjectPage : Page
             b.Text.Text = card.Text;
             b.Action.Content = card.ActionText ?? "";
             b.Action.Visibility = AppHost.Show(card.ActionText != null);
-            b.Ring.IsActive = stage == AccountStage.Verifying;
+            b.Ring.IsActive = stage == AccountStage.AwaitingApproval;
         }
 
         var gated = ready || !_snapLoaded;
@@ -65,7 +65,7 @@ public sealed partial class ProjectPage : Page
     }
 
     private Distribution ChosenDistribution =>
-        DistributionBox.SelectedIndex == 1 ? Distribution.Testers : Distribution.AppStore;
+        DistributionBox.SelectedIndex == 1 ? Distribution.TestFlight : Distribution.AppStoreConnect;
 
     private void OnDistributionChanged(object sender, SelectionChangedEventArgs e)
     {
@@ -100,7 +100,7 @@ public sealed partial class ProjectPage : Page
                 rows[Math.Max(at, 0)] = row with { Label = t.LocalPhase, Active = true, Succeeded = false, CanCancel = false };
         }
         if (t.IsArchive)
-            rows = rows.Select(r => !r.Succeeded || r.Destination != BuildDestination.Archive ? r
+            rows = rows.Select(r => !r.Succeeded || r.Destination != BuildDestination.Store ? r
                 : r with { Label = DistributionText.Uploaded(_app.Distributions.For(r.JobId)) }).ToList();
         var signature = string.Join("|", rows.Select(r =>
             $"{r.JobId}:{r.Label}:{r.Detail}:{r.Details.Length}:{_notes.GetValueOrDefault(r.JobId)}"

@@ -23,7 +23,7 @@ public sealed partial class ApiKeyPage : Page
 {
     private readonly AppServices _app = AppHost.Services;
     private readonly ApiKeyForm _form = new();
-    private SetupStep _step = SetupStep.GenerateKey;
+    private SetupStep _step = SetupStep.KeyOverview;
     private bool _busy, _loadingKeyText;
 
     public ApiKeyPage()
@@ -38,7 +38,7 @@ public sealed partial class ApiKeyPage : Page
     protected override void OnNavigatedTo(NavigationEventArgs e)
     {
         base.OnNavigatedTo(e);
-        if ((e.Parameter as string) == "edit") { PageTitle.Text = "Edit API Key"; _step = SetupStep.EnterCredentials; }
+        if ((e.Parameter as string) == "edit") { PageTitle.Text = "Edit API Key"; _step = SetupStep.KeyIds; }
         Render();
     }
 
@@ -51,17 +51,17 @@ public sealed partial class ApiKeyPage : Page
         StepProgress.Value = n;
         StepTitle.Text = _step switch
         {
-            SetupStep.GenerateKey => "Generate an App Store Connect API key",
-            SetupStep.EnterCredentials => "Enter your Issuer ID and Key ID",
-            SetupStep.SelectKeyFile => "Select your AuthKey file",
+            SetupStep.KeyOverview => "Generate an App Store Connect API key",
+            SetupStep.KeyIds => "Enter your Issuer ID and Key ID",
+            SetupStep.KeyPrivate => "Select your AuthKey file",
             _ => "Confirm and connect",
         };
-        KeyOverviewPanel.Visibility = AppHost.Show(_step == SetupStep.GenerateKey);
-        KeyIdsPanel.Visibility = AppHost.Show(_step == SetupStep.EnterCredentials);
-        KeyPrivatePanel.Visibility = AppHost.Show(_step == SetupStep.SelectKeyFile);
-        KeyConnectPanel.Visibility = AppHost.Show(_step == SetupStep.ConfirmConnect);
-        NextButton.Visibility = AppHost.Show(_step != SetupStep.ConfirmConnect);
-        if (_step == SetupStep.ConfirmConnect) SummaryText.Text = Summary();
+        KeyOverviewPanel.Visibility = AppHost.Show(_step == SetupStep.KeyOverview);
+        KeyIdsPanel.Visibility = AppHost.Show(_step == SetupStep.KeyIds);
+        KeyPrivatePanel.Visibility = AppHost.Show(_step == SetupStep.KeyPrivate);
+        KeyConnectPanel.Visibility = AppHost.Show(_step == SetupStep.KeyConnect);
+        NextButton.Visibility = AppHost.Show(_step != SetupStep.KeyConnect);
+        if (_step == SetupStep.KeyConnect) SummaryText.Text = Summary();
     }
 
     private string Summary()
@@ -90,19 +90,19 @@ public sealed partial class ApiKeyPage : Page
         ShowError(null);
         switch (_step)
         {
-            case SetupStep.GenerateKey:
-                _step = SetupStep.EnterCredentials;
+            case SetupStep.KeyOverview:
+                _step = SetupStep.KeyIds;
                 break;
-            case SetupStep.EnterCredentials:
+            case SetupStep.KeyIds:
                 SyncIds();
                 string? keyIdError = _form.ValidateIds();
                 if (keyIdError is not null) { ShowError(keyIdError); return; }
-                _step = SetupStep.SelectKeyFile;
+                _step = SetupStep.KeyPrivate;
                 break;
-            case SetupStep.SelectKeyFile:
+            case SetupStep.KeyPrivate:
                 string? keyError = _form.ValidateKey();
                 if (keyError is not null) { ShowError(keyError); return; }
-                _step = SetupStep.ConfirmConnect;
+                _step = SetupStep.KeyConnect;
                 break;
         }
         Render();
@@ -113,10 +113,10 @@ public sealed partial class ApiKeyPage : Page
         ShowError(null);
         switch (_step)
         {
-            case SetupStep.GenerateKey: if (Frame.CanGoBack) AppHost.GoBack(Frame); return;
-            case SetupStep.EnterCredentials: _step = SetupStep.GenerateKey; break;
-            case SetupStep.SelectKeyFile: _step = SetupStep.EnterCredentials; break;
-            case SetupStep.ConfirmConnect: _step = SetupStep.SelectKeyFile; break;
+            case SetupStep.KeyOverview: if (Frame.CanGoBack) AppHost.GoBack(Frame); return;
+            case SetupStep.KeyIds: _step = SetupStep.KeyOverview; break;
+            case SetupStep.KeyPrivate: _step = SetupStep.KeyIds; break;
+            case SetupStep.KeyConnect: _step = SetupStep.KeyPrivate; break;
         }
         Render();
     }

@@ -7,7 +7,7 @@ public sealed record SignupRequest(string Email, string DisplayName);
 public sealed record RegisterRequest(
     string Email,
     string Password,
-    string Name,
+    string? Name,
     bool AcceptedTerms = false);
 
 public sealed record ConsentRecordDto(

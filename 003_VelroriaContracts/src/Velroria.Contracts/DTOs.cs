@@ -50,7 +50,7 @@ public sealed record XcodeVersionDto(
     string Note);
 
 /// <summary>Moving from the current subscription to another plan.</summary>
-public sealed record ChangePlanRequest(string PlanKey);
+public sealed record ChangePlanRequest(string? PlanKey);
 
 public sealed record PlanChangeResult(
     string? RedirectUrl,

@@ -53,8 +53,8 @@ public sealed class DashboardModel(AppServices app)
     /// <summary>Human wording for a member status.</summary>
     public static string Describe(MemberStatus s) => s switch
     {
-        MemberStatus.PendingProfile => "set up your account",
-        MemberStatus.PendingApproval => "waiting for approval",
+        MemberStatus.New => "set up your account",
+        MemberStatus.Pending => "waiting for approval",
         MemberStatus.Active => "active",
         MemberStatus.Rejected => "not approved",
         MemberStatus.Suspended => "suspended",
@@ -86,29 +86,29 @@ public sealed class DashboardModel(AppServices app)
             JobStatus.Succeeded => "Succeeded",
             JobStatus.Failed => $"Failed ({b.ErrorStage})",
             JobStatus.Queued => b.QueuePosition is { } p ? $"Waiting (#{p})" : "Waiting",
-            JobStatus.Claimed or JobStatus.Running => "Building",
+            JobStatus.Assigned or JobStatus.Running => "Building",
             _ => "Cancelled",
         };
         string clock = b.BuildMinutes is { } m ? $"  {m:0.#} min" : "";
-        string viaRow = b.InitiatedBy switch { InitiatedBy.Claude => "  by Claude", InitiatedBy.Codex => "  by Codex", InitiatedBy.Cursor => "  by Cursor", _ => "" };
+        string viaRow = b.InitiatedBy switch { InitiatedBy.McpClaude => "  by Claude", InitiatedBy.McpCodex => "  by Codex", InitiatedBy.McpCursor => "  by Cursor", _ => "" };
         bool resumable = !BuildService.IsTerminal(b.Status);
         string detail = $"{b.Branch}  ·  {b.CreatedAt.ToLocalTime():g}";
         if (b.BuildMinutes is { } m2) detail += $"  ·  {m2:0.#} min";
         if (viaRow.Length > 0) detail = detail + "  ·  " + viaRow.Trim();
         return new BuildRow(
             JobId: b.JobId,
-            Line: $"{state}   {b.Branch}   {b.CreatedAt.ToLocalTime():g}{clock}{viaRow}",
-            Done: b.Status == JobStatus.Succeeded,
+            Text: $"{state}   {b.Branch}   {b.CreatedAt.ToLocalTime():g}{clock}{viaRow}",
+            Succeeded: b.Status == JobStatus.Succeeded,
             Failed: b.Status == JobStatus.Failed,
             RepoUrl: b.RepoUrl,
-            StageLine: StageLabel(b),
-            DetailLine: detail,
-            Resumable: resumable,
-            Terminal: resumable,
+            Label: StageLabel(b),
+            Detail: detail,
+            Active: resumable,
+            CanCancel: resumable,
             Cancelled: b.Status == JobStatus.Cancelled,
             Details: Details(b),
             Reason: b.Status == JobStatus.Failed ? Reason(b) : null,
-            QueuedAt: b.CreatedAt,
+            CreatedAt: b.CreatedAt,
             StartedAt: b.StartedAt,
             FinishedAt: b.FinishedAt,
             BuildMinutes: b.BuildMinutes,
@@ -172,9 +172,9 @@ public sealed class DashboardModel(AppServices app)
     public static string StageLabel(BuildDto b) => b.Status switch
     {
         JobStatus.Queued => b.QueuePosition is > 1 and var p ? $"Waiting for a Mac (#{p} in line)" : "Waiting for a Mac",
-        JobStatus.Claimed => "Mac found, starting",
+        JobStatus.Assigned => "Mac found, starting",
         JobStatus.Running => "Building",
-        JobStatus.Succeeded => b.Destination == BuildDestination.TestFlight ? "Uploaded to App Store Connect" : "Succeeded",
+        JobStatus.Succeeded => b.Destination == BuildDestination.Store ? "Uploaded to App Store Connect" : "Succeeded",
         JobStatus.Failed => "Failed",
         _ => "Cancelled",
     };

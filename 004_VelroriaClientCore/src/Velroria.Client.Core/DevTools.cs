@@ -15,3 +15,10 @@ public sealed record AccessibilityIssue(string Type, string Label, double X, dou
 
 /// <summary>An accessibility audit result with the issues found.</summary>
 public sealed record AccessibilityResult(bool Ok, string Message, IReadOnlyList<AccessibilityIssue> Issues);
+
+/// <summary>The developer tooling that works on an installed app.</summary>
+public interface IDeviceDevTools
+{
+    /// <summary>Starts the app; <paramref name="killExisting"/> restarts it when it is already running.</summary>
+    Task<DevToolResult> LaunchAsync(string udid, string bundleId, bool killExisting, CancellationToken ct = default);
+}

@@ -10,6 +10,6 @@ public static class DeveloperModeRule
     /// True when the gate exists. An unknown or unusable version is assumed to
     /// be modern, which is the correct bet for anyone installing with a current
     /// toolchain.
-    public static bool Applies(string productVersion) =>
+    public static bool Applies(string? productVersion) =>
         !int.TryParse(productVersion?.Split('.')[0], out var major) || major <= 0 || major >= 16;
 }

@@ -15,7 +15,7 @@ public sealed record DeviceSetupState(
 
 public static class DeviceSetup
 {
-    public static DeviceSetupState Describe(DeviceSnapshot s, bool? appleSoftwareInstalled)
+    public static DeviceSetupState Describe(DeviceSnapshot s, bool? appleSoftwareInstalled = null)
     {
         // Apple's USB driver exists but Windows will not start it: no amount
         // of unplugging fixes that, and usbmuxd happily reports "configured"
@@ -73,4 +73,9 @@ public static class DeviceSetup
             "",
             OfferStore: false);
     }
+}
+
+public enum DeviceSetupStage
+{
+    NeedsDriverRepair, NeedsAppleSoftware, WaitingForService, NotVisibleToApple, NoDevice, NeedsTrust, Ready,
 }

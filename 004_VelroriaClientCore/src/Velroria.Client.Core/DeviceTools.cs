@@ -103,3 +103,6 @@ public sealed class DeviceTools
             : "Install failed: " + (tail.Length > 400 ? tail[..400] : tail);
     }
 }
+
+// What an install came back with; BundleId names the installed app so it can be launched.
+public sealed record InstallResult(bool Ok, string Message, string? BundleId = null);

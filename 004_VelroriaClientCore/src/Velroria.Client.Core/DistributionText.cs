@@ -7,7 +7,7 @@ namespace Velroria.Client;
 /// one place so the account screen, the result panel and the library agree.
 public static class DistributionText
 {
-    public const BuildDestination Wire = BuildDestination.TestFlight;
+    public const BuildDestination Wire = BuildDestination.Store;
 
     public static string Name(Distribution d) => d switch
     {
@@ -88,3 +88,7 @@ public sealed class DistributionLog
 
     public bool Knows(Guid jobId) => Read().ContainsKey(jobId.ToString());
 }
+
+/// Where an archive goes inside App Store Connect. Stored by number in
+/// distribution.json, so new members go at the end.
+public enum Distribution { TestFlight, AppStoreConnect }

@@ -20,7 +20,7 @@ public sealed record BuildRow(
     DateTimeOffset? StartedAt = null,
     DateTimeOffset? FinishedAt = null,
     decimal? BuildMinutes = null,
-    BuildDestination Destination = BuildDestination.Auto)
+    BuildDestination Destination = BuildDestination.Device)
 {
     /// <summary>Active builds are always visible; finished ones clear when requested.</summary>
     public bool VisibleAfter(DateTimeOffset? clearedAt)

@@ -92,7 +92,7 @@ public sealed partial class ProjectPage : Page
     private async void OpenGitAsync()
     {
         if (_git?.InstallUrl is not { } url) return;
-        _gitWaiting = _git.Status == GitAccessStatus.WaitingForClone;
+        _gitWaiting = _git.Status == GitAccessStatus.NeedsAccess;
         RenderGit();
         await Windows.System.Launcher.LaunchUriAsync(new Uri(url));
     }

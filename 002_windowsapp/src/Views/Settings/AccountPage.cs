@@ -126,7 +126,7 @@ public sealed partial class AccountPage : Page
                 SettingsUi.Row("\uE77B", "You are signed out",
                     "Sign in or create an account to use remote builds.",
                     SettingsUi.ActionButton("Sign In / Create Account",
-                        () => Do(() => AppHost.RunAccountActionAsync(AccountStage.SignIn, XamlRoot, Frame)),
+                        () => Do(() => AppHost.RunAccountActionAsync(AccountStage.SignedOut, XamlRoot, Frame)),
                         id: "AccountSignIn", true))));
             return;
         }
@@ -141,7 +141,7 @@ public sealed partial class AccountPage : Page
         var overview = _overview;
         Body.Children.Add(Profile(overview));
 
-        if (!overview.FreeAccess && overview.State is SubscriptionState.Subscribed or SubscriptionState.Cancelling)
+        if (!overview.FreeAccess && overview.State is SubscriptionState.Subscribed)
         {
             Body.Children.Add(SettingsUi.Section("Plan", "PlanSection"));
             Body.Children.Add(PlanCard(overview));

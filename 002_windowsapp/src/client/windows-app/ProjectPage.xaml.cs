@@ -22,7 +22,7 @@ public sealed partial class ProjectPage : Page
     sealed class Tab(BuildDestination destination)
     {
         public BuildDestination Destination { get; } = destination;
-        public bool IsArchive => Destination == BuildDestination.AppStoreConnect;
+        public bool IsArchive => Destination == BuildDestination.Store;
         public required Button Run, Cancel, ClearHistory, GitConnect, GitCheck;
         public required ComboBox Xcode;
         public required Grid Toolbar;

@@ -43,7 +43,7 @@ public sealed partial class ProjectPage : Page
                  + (groupNames.Count > 0 ? "  ·  " + string.Join(", ", groupNames) : "")
                  + (b.UploadedDate is { } up ? $"  ·  {up.ToLocalTime():d MMM, h:mm tt}" : ""),
             Style = (Style)Application.Current.Resources["CaptionTextBlockStyle"],
-            Foreground = line.Tone == StatusTone.Warning ? Themed("SystemFillColorCautionBrush") : Secondary,
+            Foreground = line.Tone == StatusTone.Attention ? Themed("SystemFillColorCautionBrush") : Secondary,
             TextTrimming = TextTrimming.CharacterEllipsis,
         }, "TestFlightBuildStatus"));
 
@@ -54,7 +54,7 @@ public sealed partial class ProjectPage : Page
         var body = new StackPanel { Spacing = 14 };
         body.Children.Add(new TextBlock { Text = line.Text, TextWrapping = TextWrapping.Wrap, Foreground = Secondary });
 
-        if (SubmissionModel.Stage(b) is BuildStage.MissingCompliance or BuildStage.Ready)
+        if (SubmissionModel.Stage(b) is BuildStage.NeedsCompliance or BuildStage.Ready)
         {
             var compliance = new StackPanel { Spacing = 6 };
             compliance.Children.Add(new TextBlock
@@ -252,7 +252,7 @@ public sealed partial class ProjectPage : Page
             GitPanel = GitPanel,
             List = BuildList,
         };
-        _archive = new Tab(BuildDestination.Archive)
+        _archive = new Tab(BuildDestination.Store)
         {
             Run = ArchiveButton,
             Cancel = CancelArchiveButton,
@@ -276,7 +276,7 @@ public sealed partial class ProjectPage : Page
             GitPanel = ArchiveGitPanel,
             List = ArchiveList,
         };
-        DistributionNote.Text = DistributionText.Explain(Distribution.AppStore);
+        DistributionNote.Text = DistributionText.Explain(Distribution.AppStoreConnect);
         LayoutToolbar(_build);
         LayoutToolbar(_archive);
         AppHost.MakeCopyable(ErrorBar);

@@ -203,7 +203,7 @@ public sealed partial class SubscriptionPage : Page
         var chosen = tiles.FirstOrDefault(p => p.Key == _planKey);
 
         // Only an active subscription has anything to manage here.
-        if (o.State != SubscriptionState.Active)
+        if (o.State != SubscriptionState.Subscribed)
             return SettingsUi.Card(SettingsUi.Row("\uE7BA", "Nothing to manage right now", null, null, "SubscriptionStatus"));
 
         // A plan that is not being paid for yet: offer to add the card rather than any plan change.

@@ -184,7 +184,7 @@ public sealed partial class DevicesPage : Page
     private async Task LoadRegisteredAsync()
     {
         _registered = null;
-        if (SetupFlow.Stage(_snap) != AccountStage.SetupComplete || !_snap.HasApiKey)
+        if (SetupFlow.Stage(_snap) != AccountStage.Ready || !_snap.HasApiKey)
         {
             return;
         }
@@ -210,7 +210,7 @@ public sealed partial class DevicesPage : Page
 
     private void Render()
     {
-        var ready = SetupFlow.Stage(_snap) == AccountStage.SetupComplete && _snap.HasApiKey;
+        var ready = SetupFlow.Stage(_snap) == AccountStage.Ready && _snap.HasApiKey;
         var state = DeviceSetup.Describe(_devices, AppleSoftware.IsInstalled());
         StatusTitle.Text = state.Title;
         StatusIcon.Glyph = state.IsReady ? "\uE73E" : "\uE7BA";

@@ -46,8 +46,8 @@ public sealed partial class ProjectPage : Page
             _snap.SessionMinutesTotal, _snap.SessionMinutesUsed,
             _snap.CreditMinutes, reading.LiveMinutes);
         t.Usage.Value = percent;
-        t.Usage.ShowPaused = RunMeter.Level(percent) == UsageLevel.Paused;
-        t.Usage.ShowError = RunMeter.Level(percent) == UsageLevel.Exhausted;
+        t.Usage.ShowPaused = RunMeter.Level(percent) == UsageLevel.Warning;
+        t.Usage.ShowError = RunMeter.Level(percent) == UsageLevel.Full;
 
         bool hasBalance = _snap.SessionMinutesTotal + _snap.CreditMinutes > 0;
         t.UsagePercent.Text = hasBalance ? RunMeter.PercentText(percent) : "";
@@ -88,10 +88,10 @@ public sealed partial class ProjectPage : Page
             case AccountStage.SignedOut:
                 if (XamlRoot is { } accountRoot) await AppHost.ShowSignInDialogAsync(accountRoot);
                 break;
-            case AccountStage.AddKey:
+            case AccountStage.NeedsKey:
                 AppHost.Forward(Frame, typeof(ApiKeyPage));
                 break;
-            case AccountStage.Checking:
+            case AccountStage.Offline:
                 // Nothing to answer, but it must not do nothing.
                 await GuardAsync(RefreshAsync);
                 break;
@@ -115,7 +115,7 @@ public sealed partial class ProjectPage : Page
                 finally
                 {
                     clicked.IsEnabled = true;
-                    if (banner is not null) banner.Ring.IsActive = SetupFlow.Stage(_snap) == AccountStage.Connecting;
+                    if (banner is not null) banner.Ring.IsActive = SetupFlow.Stage(_snap) == AccountStage.AwaitingApproval;
                 }
                 break;
         }
@@ -191,12 +191,12 @@ public sealed partial class ProjectPage : Page
             // it keeps the last answer, or says only that it could not be asked.
             if (_git is null)
                 _git = new GitAccessDto(
-                    GitAccessStatus.Unavailable,
+                    GitAccessStatus.Unknown,
                     true,
                     "Access to this repository could not be checked just now. A build will report if the Mac cannot download it.",
                     null);
         }
-        if (_gitWaiting && _git is { Status: not GitAccessStatus.Checking })
+        if (_gitWaiting && _git is { Status: not GitAccessStatus.NeedsAccess })
         {
             _gitWaiting = false;
             ShowMessage("GitHub is connected. The build Mac can now download this repository.");
@@ -226,14 +226,14 @@ public sealed partial class ProjectPage : Page
             // A check reads as a status; a problem reads as one too, in its own colour.
             t.GitIcon.Glyph = card.Tone switch
             {
-                CardTone.Success => "\uE73E", // CheckMark
-                CardTone.Caution => "\uE7BA", // Warning
+                CardTone.Good => "\uE73E", // CheckMark
+                CardTone.Attention => "\uE7BA", // Warning
                 _ => "\uE946"                 // Info
             };
             t.GitIcon.Foreground = card.Tone switch
             {
-                CardTone.Success => Res("SystemFillColorSuccessBrush"),
-                CardTone.Caution => Res("SystemFillColorCautionBrush"),
+                CardTone.Good => Res("SystemFillColorSuccessBrush"),
+                CardTone.Attention => Res("SystemFillColorCautionBrush"),
                 _ => Secondary
             };
 
@@ -390,9 +390,9 @@ public sealed partial class ProjectPage : Page
             string? branch = BranchBox.SelectedItem as string;
 
             var build = await _app.Builds.StartAsync(new StartBuildOptions(
-                _project.LocalPath, scheme, null, null, t.Destination, AllAccounts: false,
-                DeviceName: Environment.UserName, Branch: branch,
-                XcodeKey: _xcodeKey), cancellationToken: t.Prepare.Token);
+                _project.LocalPath, scheme, null, null, t.Destination, AllowCommitToProtectedBranch: false,
+                SentBy: Environment.UserName, Branch: branch,
+                XcodeVersion: _xcodeKey), ct: t.Prepare.Token);
             // The choice is per delivery, and this job will finish after the next has
             // been picked.
             if (t.IsArchive) _app.Distributions.Remember(build.JobId, chosen);
@@ -407,7 +407,7 @@ public sealed partial class ProjectPage : Page
             {
                 build = await _app.Builds.WaitAsync(
                     build.JobId, TimeSpan.FromSeconds(10),
-                    keepAlive: TimeSpan.FromSeconds(3));
+                    poll: TimeSpan.FromSeconds(3));
                 t.Live = build;
                 Render();
             }

@@ -8,7 +8,7 @@ public sealed record StartBuildOptions(
     string? Scheme = null,
     string? ProjectPath = null,
     string? Configuration = null,
-    BuildDestination Destination = BuildDestination.Download,
+    BuildDestination Destination = BuildDestination.Device,
     bool AllowCommitToProtectedBranch = false,
     string SentBy = "human",
     string? Branch = null,
@@ -57,7 +57,7 @@ public sealed class BuildService
     /// before doing any work when the caller cannot start - there is no point
     /// pushing a commit nobody is going to build and nobody is going to pay for.
     /// </summary>
-    public async Task<BuildDto> StartAsync(StartBuildOptions o, InitiatedBy by, CancellationToken ct = default)
+    public async Task<BuildDto> StartAsync(StartBuildOptions o, InitiatedBy by = InitiatedBy.Human, CancellationToken ct = default)
     {
         // Cheapest gate first: the allowance, then the subscription to explain a refusal.
         AllowanceDto allowance = await api.GetAllowanceAsync(ct);
@@ -84,7 +84,7 @@ public sealed class BuildService
         DetectedProject project = ProjectDetector.Detect(state.Root, o.Scheme, o.ProjectPath);
 
         // Count-based build numbering, no file written into the developer's repo.
-        BuildsPage recent = await api.ListBuildsAsync(0, 1, ct);
+        Page<BuildDto> recent = await api.ListBuildsAsync(0, 1, ct);
         int number = recent.Total + 1;
 
         // The developer picked a branch other than the checked-out one by name.
@@ -107,11 +107,9 @@ public sealed class BuildService
             Configuration: o.Configuration,
             ProjectPath: project.ProjectPath,
             TeamId: project.TeamId,
-            CommitSha: result.Commit,
+            Commit: result.Commit,
             Destination: o.Destination,
             InitiatedBy: by,
-            Repository: null,
-            CobuildQuickCheck: false,
             XcodeVersion: o.XcodeVersion), ct);
     }
 
@@ -140,7 +138,7 @@ public sealed class BuildService
     /// </summary>
     public async Task<string?> EnsureDownloadedAsync(BuildDto b, CancellationToken ct = default)
     {
-        if (b.Status != JobStatus.Succeeded || b.Destination != BuildDestination.Download)
+        if (b.Status != JobStatus.Succeeded || b.Destination != BuildDestination.Device)
             return null;
 
         string candidate = Path.Combine(downloadDir, "Velroria-" + b.JobId.ToString("N")[..8] + ".ipa");

@@ -118,3 +118,10 @@ public sealed class ConfigStore
             File.Delete(TokenPath);
     }
 }
+
+/// <summary>Encrypts the token at rest; DPAPI on Windows, something else in tests.</summary>
+public interface ITokenProtector
+{
+    byte[] Protect(byte[] data);
+    byte[] Unprotect(byte[] data);
+}

@@ -163,3 +163,6 @@ public static partial class ProjectDetector
         string.Equals(Path.GetFullPath(a!).TrimEnd('\\', '/'), Path.GetFullPath(b!).TrimEnd('\\', '/'),
             StringComparison.OrdinalIgnoreCase);
 }
+
+/// <summary>No buildable Xcode project or scheme was found, or the one asked for is not there.</summary>
+public sealed class ProjectDetectionException(string message) : Exception(message);

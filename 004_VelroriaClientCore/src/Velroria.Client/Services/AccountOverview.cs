@@ -5,7 +5,7 @@ namespace Velroria.Client;
 public sealed record CreditOption(string PackId, string Label, decimal Dollars, string Minutes);
 
 public sealed record AccountOverview(
-    string Email,
+    string? Email,
     string Initial,
     AccountStage Stage,
     SubscriptionState State,
@@ -13,11 +13,11 @@ public sealed record AccountOverview(
     string AccountStatusLine,
     string StatusTitle,
     string StatusText,
-    string ActionText,
+    string? ActionText,
     bool ShowCheckStatus,
     string PlanName,
     string PlanPrice,
-    string NoteLine,
+    string? NoteLine,
     bool HasUsage,
     double UsagePercent,
     string UsageText,
@@ -28,7 +28,10 @@ public sealed record AccountOverview(
     string CreditBalance,
     IReadOnlyList<CreditOption> Credits,
     IReadOnlyList<PlanOption> Plans,
-    string PortalUrl,
+    string? PortalUrl,
     string? CurrentPlanKey = null,
     bool IsPaying = false,
     bool HasPlan = true);
+
+/// <summary>The membership as the account page shows it.</summary>
+public enum SubscriptionState { Subscribed, Suspended, AwaitingApproval, NotSubscribed }

@@ -117,7 +117,7 @@ public sealed class VelroriaApiClient
     /// downgrade is scheduled for the end of the current period. 409 <c>plan_change_too_soon</c>
     /// when the previous change was less than an hour ago.
     /// </summary>
-    public Task<PlanChangeResult> ChangePlanAsync(string planKey, CancellationToken ct = default)
+    public Task<PlanChangeResult> ChangePlanAsync(string? planKey, CancellationToken ct = default)
         => PostAsync<PlanChangeResult>("/api/v1/me/plan", new ChangePlanRequest(planKey), ct);
 
     /// <summary>
@@ -211,7 +211,7 @@ public sealed class VelroriaApiClient
     /// the account's Apple apps; 502 <c>apple_unreachable</c> when Apple cannot be reached.
     /// <paramref name="appId"/> lets the app pick between several apps on one bundle id.
     /// </summary>
-    public Task<AscOverviewDto> GetAscOverviewAsync(string bundleId, string? appId = null, CancellationToken ct = default)
+    public Task<AscOverviewDto> GetAscOverviewAsync(string? bundleId, string? appId = null, CancellationToken ct = default)
         => GetAsync<AscOverviewDto>($"/api/v1/me/asc/overview?bundleId={Uri.EscapeDataString(bundleId ?? "")}&appId={Uri.EscapeDataString(appId ?? "")}", ct);
 
     /// <summary>
@@ -307,4 +307,17 @@ public sealed class VelroriaApiClient
     }
 
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+}
+
+/// <summary>A refusal from the Velroria server: the HTTP status and its <c>ErrorResponse.Code</c>.</summary>
+public sealed class VelroriaApiException(int status, string code, string message) : Exception(message)
+{
+    public int Status { get; } = status;
+    public string Code { get; } = code;
+
+    /// <summary>The account has to pay before it can build.</summary>
+    public bool IsPaymentRequired => Code == ErrorCodes.PaymentRequired;
+
+    /// <summary>The build minutes have run out; usage credit would start it.</summary>
+    public bool IsInsufficientUsage => Code is ErrorCodes.InsufficientUsage or ErrorCodes.AllowanceExhausted;
 }

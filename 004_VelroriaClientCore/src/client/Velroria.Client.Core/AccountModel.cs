@@ -29,10 +29,10 @@ public static class AccountModel
         buildMinutes <= 0 ? "" : $"{buildMinutes:0.##} build minutes";
 
     /// <summary>The header chip: <c>Active</c> / <c>Suspended</c> / <c>Cancelled</c>, and plain
-    /// "Not active" for every other status, including <see cref="MemberStatus.Unknown"/>.</summary>
+    /// "Not active" for every other status, including <see cref="MemberStatus.New"/>.</summary>
     public static string MembershipLine(MemberStatus s) => s switch
     {
-        MemberStatus.Approved => "Active",
+        MemberStatus.Active => "Active",
         MemberStatus.Suspended => "Suspended",
         MemberStatus.Cancelled => "Cancelled",
         _ => "Not active",
@@ -42,9 +42,9 @@ public static class AccountModel
     /// request whose review deadline has already passed.</summary>
     public static string AccountStatusLine(MemberStatus s, bool expired) => s switch
     {
-        MemberStatus.Approved => "Approved",
+        MemberStatus.Active => "Approved",
         MemberStatus.Pending => expired ? "Expired" : "Pending",
-        MemberStatus.NotRequested => "Not requested",
+        MemberStatus.New => "Not requested",
         MemberStatus.Rejected => "Not approved",
         MemberStatus.Suspended => "Suspended",
         _ => "Cancelled",
@@ -54,7 +54,7 @@ public static class AccountModel
     /// something will happen. <c>null</c> when there is nothing to say.</summary>
     public static string? NoteLine(SubscriptionDto sub, DateTimeOffset now) => sub.Status switch
     {
-        MemberStatus.Approved when sub.RenewsAt is { } r => $"Renews {r.ToLocalTime():d}.",
+        MemberStatus.Active when sub.RenewsAt is { } r => $"Renews {r.ToLocalTime():d}.",
         MemberStatus.Pending when sub.ApprovalDeadline is { } d && d > now =>
             $"We review requests within 24 hours (by {d.ToLocalTime():g}).",
         MemberStatus.Rejected or MemberStatus.Cancelled when sub.CooldownEndsAt is { } c && c > now =>
@@ -91,7 +91,7 @@ public static class AccountModel
         // `NotSubscribed`: the sign-up page then explains itself and does not need the server.
         var state = sub.Status switch
         {
-            MemberStatus.Approved => SubscriptionState.Subscribed,
+            MemberStatus.Active => SubscriptionState.Subscribed,
             MemberStatus.Suspended => SubscriptionState.Suspended,
             MemberStatus.Pending => expired ? SubscriptionState.NotSubscribed : SubscriptionState.AwaitingApproval,
             _ => SubscriptionState.NotSubscribed,
@@ -139,30 +139,30 @@ public static class AccountModel
             State: state,
             MembershipLine: MembershipLine(sub.Status),
             AccountStatusLine: AccountStatusLine(sub.Status, expired),
-            CardTitle: headline,
-            CardText: text,
+            StatusTitle: headline,
+            StatusText: text,
             ActionText: action,
-            HasMembershipRequest: state == SubscriptionState.AwaitingApproval,
+            ShowCheckStatus: state == SubscriptionState.AwaitingApproval,
             PlanName: current?.Name ?? "",
             PlanPrice: current?.Price ?? "",
             NoteLine: NoteLine(sub, now),
-            OnTrack: onTrack,
-            SessionPercent: pct,
-            SessionText: onTrack ? RunMeter.PercentText(pct) : "",
-            SessionCaptionText: onTrack ? RunMeter.SessionCaption(allowance.WindowEnd, DashboardModel.SessionExtrasFor(allowance)) : "",
-            Level: RunMeter.Level(pct),
-            HasSubscriptionBypass: sub.SubscriptionBypass,
+            HasUsage: onTrack,
+            UsagePercent: pct,
+            UsageText: onTrack ? RunMeter.PercentText(pct) : "",
+            UsageCaption: onTrack ? RunMeter.SessionCaption(allowance.WindowEnd, DashboardModel.SessionExtrasFor(allowance)) : "",
+            UsageLevel: RunMeter.Level(pct),
+            FreeAccess: sub.SubscriptionBypass,
             HasApiKey: sub.HasApiKey,
-            CreditText: CreditBalance(allowance),
+            CreditBalance: CreditBalance(allowance),
             // The catalog's credit packs, or the separately loaded packs when there is no catalog.
-            CreditOptions: System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(
+            Credits: System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(
                 catalog?.CreditPacks ?? packs ?? System.Array.Empty<CreditPackDto>(), p =>
                     new CreditOption(p.PackId, p.Label, p.Dollars, MinutesText(p.BuildMinutes)))),
-            PlanOptions: plans,
+            Plans: plans,
             PortalUrl: BillingPortal.SafeUrl(catalog?.BillingPortalUrl)?.AbsoluteUri,
             CurrentPlanKey: current?.Key,
             IsPaying: sub.IsPaying,
-            HasPlanKey: !string.IsNullOrEmpty(sub.PlanKey));
+            HasPlan: !string.IsNullOrEmpty(sub.PlanKey));
     }
 
     /// <summary>Loads the subscription, the allowance and the billing catalog. A failed catalog
@@ -183,4 +183,11 @@ public static class AccountModel
         }
         return Build(snap, sub, allowance, packs, catalog: catalog);
     }
+}
+
+public static class Greeting
+{
+    /// <summary>The avatar letter: the email's first character, upper-cased; "?" without one.</summary>
+    public static string InitialFor(string? email) =>
+        string.IsNullOrWhiteSpace(email) ? "?" : email.Trim()[..1].ToUpperInvariant();
 }

@@ -11,16 +11,16 @@ public static class FailureText
         || line.Contains("must be removed or renamed", StringComparison.Ordinal)
         || line.Contains("spurious casting failures", StringComparison.Ordinal);
 
-    private static IEnumerable<string> Lines(string text) =>
+    private static IEnumerable<string> Lines(string? text) =>
         (text ?? "").Replace("\r", "").Split('\n')
             .SelectMany(l => l.Split(" | "))
             .Select(l => l.Trim())
             .Where(l => l.Length > 0);
 
-    public static string Clean(string text) => string.Join("\n", Lines(text).Where(l => !IsNoise(l)));
+    public static string Clean(string? text) => string.Join("\n", Lines(text).Where(l => !IsNoise(l)));
 
     // Prefers the last real "fatal:"/"error:" line; otherwise the first meaningful line of the message.
-    public static string Headline(string message, string log)
+    public static string Headline(string? message, string? log)
     {
         var lines = Lines(message).Concat(Lines(log)).Where(l => !IsNoise(l)).ToList();
         return lines.LastOrDefault(l => l.StartsWith("fatal:", StringComparison.OrdinalIgnoreCase)
@@ -30,7 +30,7 @@ public static class FailureText
     }
 
     /// A short, actionable next step for the failures users actually hit, or null.
-    public static string? Hint(string message, string log)
+    public static string? Hint(string? message, string? log)
     {
         var text = message + "\n" + log;
         bool Has(string s) => text.Contains(s, StringComparison.OrdinalIgnoreCase);

@@ -5,7 +5,7 @@ namespace Velroria.Client;
 /// The top card on the Build tab, for a given state of access. Pure mapping, so the
 /// wording is testable in one place.
 public sealed record GitAccessCard(
-    string Title, string Text, CardTone Tone,
+    string Title, string? Text, CardTone Tone,
     bool ShowConnect, bool ShowCheck, bool BuildAllowed, string TokenLinkText)
 {
     public static GitAccessCard From(GitAccessDto d, bool waitingForGitHub = false)
@@ -18,7 +18,7 @@ public sealed record GitAccessCard(
             case GitAccessStatus.Public:
                 return new GitAccessCard("Public repository", "", CardTone.Good,
                     false, false, true, "");
-            case GitAccessStatus.Token:
+            case GitAccessStatus.TokenOnFile:
                 return new GitAccessCard("Using your access token", "", CardTone.Good,
                     ShowConnect: d.IsGitHub && d.InstallUrl != null, ShowCheck: false,
                     BuildAllowed: true, TokenLinkText: "Change access token");
@@ -45,3 +45,5 @@ public sealed record GitAccessCard(
         }
     }
 }
+
+public enum CardTone { Good, Attention, Neutral }

@@ -152,7 +152,7 @@ public sealed partial class ProjectService(ProjectStore store, GitSync git, IPro
         try
         {
             // null for the project file: agent projects carry it server-side.
-            scheme = ProjectDetector.Detect(state.Root, projectName: null, projectFile: null).Scheme;
+            scheme = ProjectDetector.Detect(state.Root).Scheme;
         }
         catch (ProjectDetectionException ex) { warning = ex.Message; }
 
@@ -321,7 +321,7 @@ public static class RunMeter
     /// The session bar's fill: committed plus the open build's minutes so far.
     /// No plan yet reads 0.
     /// </summary>
-    public static double SessionPercent(decimal total, decimal used, double liveMinutes) =>
+    public static double SessionPercent(decimal total, decimal used, double liveMinutes = 0) =>
         total <= 0 ? 0 : Math.Clamp(((double)used + liveMinutes) / (double)total * 100, 0, 100);
 
     /// <summary>
@@ -340,4 +340,7 @@ public static class RunMeter
         : UsageLevel.Normal;
 }
 
-public sealed record AccountCard(string Title, string Text, string ActionText);
+public sealed record AccountCard(string Title, string Text, string? ActionText);
+
+/// <summary>How full a usage meter is.</summary>
+public enum UsageLevel { Normal, Warning, Full }

@@ -117,8 +117,8 @@ public sealed class GitRepoSyncService
     {
         var tip = repo.Head.Tip;
         return new RepoSyncStatus(
-            CommitSha: tip?.Sha,
-            Branch: repo.Head.FriendlyName,
+            LastSyncedCommitSha: tip?.Sha,
+            LastSyncedBranch: repo.Head.FriendlyName,
             LastSyncedAt: DateTimeOffset.Now,
             LastError: null);
     }

@@ -300,7 +300,7 @@ internal static class SettingsUi
             Height = 8,
             CornerRadius = new CornerRadius(4),
             ShowPaused = o.UsageLevel == Client.UsageLevel.Warning,
-            ShowError = o.UsageLevel == Client.UsageLevel.Depleted,
+            ShowError = o.UsageLevel == Client.UsageLevel.Full,
         };
         Id(bar, "UsageBar");
 

@@ -26,8 +26,8 @@ public static class SetupFlow
         switch (s.Status)
         {
             case null: return AccountStage.Offline;
-            case MemberStatus.None: return AccountStage.NeedsMembership;
-            case MemberStatus.Submitted: return AccountStage.AwaitingApproval;
+            case MemberStatus.New: return AccountStage.NeedsMembership;
+            case MemberStatus.Pending: return AccountStage.AwaitingApproval;
             case MemberStatus.Rejected:
             case MemberStatus.Suspended:
             case MemberStatus.Cancelled: return AccountStage.NotActive;
@@ -103,3 +103,9 @@ public static class SetupFlow
         _ => "",
     };
 }
+
+/// <summary>Where an account stands on the way to its first build.</summary>
+public enum AccountStage { SignedOut, Offline, NeedsMembership, AwaitingApproval, NotActive, NeedsPayment, NeedsKey, Ready }
+
+/// <summary>A step of the setup: the account, then the four pages of the API key wizard.</summary>
+public enum SetupStep { Account, KeyOverview, KeyIds, KeyPrivate, KeyConnect }

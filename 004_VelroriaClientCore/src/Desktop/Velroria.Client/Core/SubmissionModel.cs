@@ -141,7 +141,7 @@ public static class SubmissionModel
                 : "Available to the groups it belongs to.", StatusTone.Good),
     };
 
-    public static string BetaReviewName(string state) => state switch
+    public static string BetaReviewName(string? state) => state switch
     {
         "WAITING_FOR_REVIEW" => "Beta Review: Waiting",
         "IN_REVIEW" => "Beta Review: In Review",
@@ -150,7 +150,7 @@ public static class SubmissionModel
         _ => "Beta Review: Not Submitted",
     };
 
-    public static StatusTone BetaReviewTone(string state) => state switch
+    public static StatusTone BetaReviewTone(string? state) => state switch
     {
         "APPROVED" => StatusTone.Good,
         "REJECTED" => StatusTone.Bad,
@@ -187,3 +187,8 @@ public static class SubmissionModel
     private static string Title(string s) => string.Join(' ', s.Split('_', StringSplitOptions.RemoveEmptyEntries)
         .Select(w => w.Length == 0 ? w : char.ToUpperInvariant(w[0]) + w[1..].ToLowerInvariant()));
 }
+
+public enum StatusTone { Good, Bad, Attention, Busy, Neutral }
+
+/// <summary>Where a TestFlight build is on its way to testers.</summary>
+public enum BuildStage { Expired, ProcessingFailed, Processing, NeedsCompliance, Ready }

@@ -75,8 +75,8 @@ public static class BuildAnalytics
             duration.Count > 0 ? duration[^1] : null,
             builds.Sum(b => b.BuildMinutes ?? 0),
             waits.Count > 0 ? waits.Average() : null,
-            builds.Count(b => b.Destination == BuildDestination.Build),
-            builds.Count(b => b.Destination == BuildDestination.TestFlight),
+            builds.Count(b => b.Destination == BuildDestination.Device),
+            builds.Count(b => b.Destination == BuildDestination.Store),
             change,
             PerDay(builds, now, days, zone),
             builds.Where(b => b.Status == JobStatus.Failed)

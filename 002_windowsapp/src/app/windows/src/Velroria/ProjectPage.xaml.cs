@@ -14,10 +14,10 @@ public sealed partial class ProjectPage : Page
 {
     (string Glyph, Brush Tone) ToneIcon(StatusTone tone) => tone switch
     {
-        StatusTone.Success => ("\uE73E", Themed("SystemFillColorSuccessBrush")),
-        StatusTone.Failure => ("\uEA39", Themed("SystemFillColorCriticalBrush")),
-        StatusTone.Caution => ("\uE7BA", Themed("SystemFillColorCautionBrush")),
-        StatusTone.Working => ("\uE823", Themed("AccentFillColorDefaultBrush")),
+        StatusTone.Good => ("\uE73E", Themed("SystemFillColorSuccessBrush")),
+        StatusTone.Bad => ("\uEA39", Themed("SystemFillColorCriticalBrush")),
+        StatusTone.Attention => ("\uE7BA", Themed("SystemFillColorCautionBrush")),
+        StatusTone.Busy => ("\uE823", Themed("AccentFillColorDefaultBrush")),
         _ => ("\uE946", Secondary),
     };
 
@@ -79,7 +79,7 @@ public sealed partial class ProjectPage : Page
             // The version's own state once it has succeeded or failed,
             // otherwise the submission's state
             var shown = v != null
-                && SubmissionModel.Tone(v.State) is StatusTone.Success or StatusTone.Failure
+                && SubmissionModel.Tone(v.State) is StatusTone.Good or StatusTone.Bad
                 ? v.State : s.State;
             var (glyph, tone) = ToneIcon(SubmissionModel.Tone(shown));
 

@@ -1,3 +1,0 @@
-namespace Velroria.Contracts;
-
-public sealed record AscAppDto(string Id, string Name, string BundleId);
