@@ -35,9 +35,17 @@ public sealed partial class StubWorld
             : null;
     }
 
+    /// <summary>A Store build the stand-in Mac uploaded; the App Store Connect world listens.</summary>
+    public event Action<StubAccount, StoreUpload>? StoreUploaded;
+
+    public void UploadToStore(StubAccount account, StoreUpload upload) => StoreUploaded?.Invoke(account, upload);
+
     public static IResult Unauthorized() =>
         StubServer.Error(401, ErrorCodes.Unauthorized, "Sign in first.");
 }
+
+/// <summary>What a Store build sent to App Store Connect: the app's bundle id, version and build number.</summary>
+public sealed record StoreUpload(string BundleId, string Version, string BuildNumber);
 
 /// <summary>One account. Fields are public: the stand-in is one process and keeps it plain.</summary>
 public sealed partial class StubAccount(string email, string password, string? name)
