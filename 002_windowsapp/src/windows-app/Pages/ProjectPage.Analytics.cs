@@ -126,7 +126,7 @@ public sealed partial class ProjectPage : Page
                 stats!.PerDay.Select(d => (d.Day, $"{d.Day:ddd d MMM}: {AnalyticsText.Minutes(d.Minutes)} over {d.Total} build{(d.Total == 1 ? "" : "s")}")).ToList(),
                 Themed("AccentFillColorDefaultBrush"));
         var outcomes = loading
-            ? SkeletonChart("Builds per Day", stacked: true)
+            ? SkeletonChart("Builds per Day", legend: true)
             : OutcomeChartCard(stats!);
         Grid.SetColumn(outcomes, 1);
         duration.Children.Add(minutes);

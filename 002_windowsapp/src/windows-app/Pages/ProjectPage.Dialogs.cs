@@ -14,7 +14,7 @@ namespace Velroria;
 /// </summary>
 public sealed partial class ProjectPage : Page
 {
-    private async Task ClearHistory(Tab t)
+    private async Task ClearHistoryAsync(Tab t)
     {
         var kind = t.IsArchive ? "Archive" : "Build";
         var dialog = new ContentDialog

@@ -88,6 +88,9 @@ public sealed partial class ProjectPage : Page
         if (result != ContentDialogResult.None) await CheckGitAsync();
     }
 
+    private void OnGitConnect(object sender, RoutedEventArgs e) => OpenGitAsync();
+    private void OnGitAccess(object sender, RoutedEventArgs e) => OfferGitAccessAsync();
+
     /// <summary>Opens the Git install page, if there is one.</summary>
     private async void OpenGitAsync()
     {
@@ -100,7 +103,7 @@ public sealed partial class ProjectPage : Page
     /// <summary>
     /// Presents a failure as a modal dialog that stays open until dismissed. Only one is shown at a time.
     /// </summary>
-    private async Task ShowFailureDialogAsync(string message)
+    private async Task ShowProblemAsync(string message)
     {
         if (_dialogOpen || XamlRoot is null) return;
         _dialogOpen = true;
@@ -140,5 +143,15 @@ public sealed partial class ProjectPage : Page
                 AppHost.Forward(Frame, typeof(AccountPage));
         }
         finally { _dialogOpen = false; }
+    }
+}
+
+internal static class ControlExtensions
+{
+    /// <summary>Runs <paramref name="fill"/> on a control and hands it back, so it is filled where it is made.</summary>
+    public static T Also<T>(this T control, Action<T> fill)
+    {
+        fill(control);
+        return control;
     }
 }

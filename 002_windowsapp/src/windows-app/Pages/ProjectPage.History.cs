@@ -299,6 +299,28 @@ public sealed partial class ProjectPage : Page
         if (ActiveBuildId(_archive) is { } id) OnCancelBuild(_archive, id);
     }
 
+    // Stops a tab's run: the request still being prepared (Guid.Empty), or the job on the server.
+    private async void OnCancelBuild(Tab t, Guid jobId)
+    {
+        if (jobId == Guid.Empty) { t.Prepare?.Cancel(); return; }
+        if (!_cancelling.Add(jobId)) return;   // one cancel per build at a time
+        Render();
+        try
+        {
+            await _app.Api.CancelBuildAsync(jobId);
+            await RefreshAsync();
+        }
+        catch (Exception ex) when (ex is VelroriaApiException or HttpRequestException)
+        {
+            ShowError(ex.Message);
+        }
+        finally
+        {
+            _cancelling.Remove(jobId);
+            Render();
+        }
+    }
+
     // Puts an already-built build on the connected iOS device, without building it again.
     private async void OnPushBuild(Guid jobId)
     {

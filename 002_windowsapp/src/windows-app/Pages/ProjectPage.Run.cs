@@ -1,6 +1,6 @@
 using Windows.System;
 using Velroria.Client;
-using Velroria.Client.Hub;
+using Velroria.Contracts;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Navigation;
@@ -8,7 +8,6 @@ using IoPath = System.IO.Path;
 using SysStyle = Microsoft.UI.Xaml.Style;
 using Thickness = Microsoft.UI.Xaml.Thickness;
 using WinColor = global::Windows.UI.Color;
-using WinUri = global::Windows.Foundation.Uri;
 
 namespace Velroria;
 
@@ -107,7 +106,7 @@ public sealed partial class ProjectPage : Page
                 {
                     await GuardAsync(async () =>
                     {
-                        await AppHost.RedeemAsync(_app);
+                        await AppHost.SubscribeNowAsync();
                         await RefreshAsync();
                         AppHost.NotifyAccountChanged();
                     });
@@ -221,7 +220,7 @@ public sealed partial class ProjectPage : Page
             var card = GitAccessCard.From(_git, _gitWaiting);
             t.GitTitle.Text = card.Title;
             t.GitText.Text = card.Text;
-            t.GitText.Visibility = AppHost.Show(card.Text.Length > 0);
+            t.GitText.Visibility = AppHost.Show(card.Text is { Length: > 0 });
 
             // A check reads as a status; a problem reads as one too, in its own colour.
             t.GitIcon.Glyph = card.Tone switch
@@ -307,9 +306,6 @@ public sealed partial class ProjectPage : Page
         t.Xcode.HorizontalAlignment = wide ? HorizontalAlignment.Stretch : HorizontalAlignment.Right;
         t.Xcode.MaxWidth = wide ? double.PositiveInfinity : 220;
     }
-
-    private bool _xcodeFilling;
-    private string? _xcodeKey;
 
     /// <summary>
     /// Which Xcodes the hub can build with, and the one a build will use. The choice
@@ -429,7 +425,7 @@ public sealed partial class ProjectPage : Page
             if (ex is VelroriaApiException { IsPaymentRequired: true }) await RefreshAsync();
             if (ex is VelroriaApiException { IsInsufficientUsage: true })
             {
-                await ShowUsageBlockAsync(ex.Message);
+                await ShowInsufficientTimeAsync(ex.Message);
                 return;
             }
 

@@ -97,6 +97,8 @@ public sealed partial class ProjectPage : Page
         Text = s, TextWrapping = TextWrapping.Wrap,
         Foreground = secondary ? Secondary : AppHost.ThemedBrush("TextFillColorPrimaryBrush"),
     };
+    /// <summary>A wrapping paragraph for a dialog; <paramref name="soft"/> greys it as a footnote.</summary>
+    private static TextBlock Prose(string text, bool soft = false) => im(text, soft);
 
     async Task Checkout()
     {

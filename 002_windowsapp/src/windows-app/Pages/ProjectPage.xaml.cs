@@ -195,7 +195,7 @@ public sealed partial class ProjectPage : Page
             _ascWorking.Remove(b.Id);
         }
 
-        await LoadSubmissionAsync(silent: true, preserveExpanded: true);
+        await LoadSubmissionAsync(force: true, quiet: true);
     }
 
     private Task SetGroupAsync(AscBetaGroupDto g, AscBuildDto b, bool add) =>
