@@ -9,12 +9,14 @@ public sealed class AppStoreConnectClient : IDisposable
     private const string BaseUrl = "https://api.appstoreconnect.apple.com";
     private const int MaxAttempts = 4;
 
+    private readonly string _baseUrl;
     private readonly HttpClient _http;
     private readonly bool _ownsHttpClient;
     private readonly AppStoreConnectTokenProvider _tokenProvider;
 
-    public AppStoreConnectClient(ICredentialStore credentialStore, HttpClient? httpClient = null)
+    public AppStoreConnectClient(ICredentialStore credentialStore, HttpClient? httpClient = null, string baseUrl = BaseUrl)
     {
+        _baseUrl = baseUrl.TrimEnd('/');
         _tokenProvider = new AppStoreConnectTokenProvider(credentialStore);
         _http = httpClient ?? new HttpClient();
         _ownsHttpClient = httpClient is null;
@@ -262,7 +264,7 @@ public sealed class AppStoreConnectClient : IDisposable
     {
         var url = pathOrUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase)
             ? pathOrUrl
-            : BaseUrl + pathOrUrl;
+            : _baseUrl + pathOrUrl;
 
         var attempt = 1;
         var backoff = TimeSpan.FromSeconds(1);
