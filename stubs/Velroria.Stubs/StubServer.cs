@@ -20,6 +20,8 @@ public static class StubServer
 
         var app = builder.Build();
         app.MapAccountRoutes();
+        app.MapAscRoutes();
+        app.MapAppStoreConnectApi();
         return app;
     }
 
