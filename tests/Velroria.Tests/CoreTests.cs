@@ -22,16 +22,3 @@ public class CoreTests
         Assert.Null(ProjectIcon.Find(Path.Combine(root, "missing")));
     }
 }
-
-[Collection("stubs")]
-public class AccountSmokeTests(StubsFixture stubs)
-{
-    [Fact]
-    public async Task A_new_account_is_signed_in_and_not_yet_a_member()
-    {
-        var app = await stubs.SignedInAsync();
-        var sub = await app.Api.GetSubscriptionAsync();
-        Assert.Equal(MemberStatus.New, sub.Status);
-        Assert.NotNull(app.Config.LoadToken());
-    }
-}

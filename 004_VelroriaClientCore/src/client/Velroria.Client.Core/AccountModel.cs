@@ -103,7 +103,7 @@ public static class AccountModel
         // is noise, because everything above it already says so. Lead with the live status instead.
         if (stage == AccountStage.Ready)
         {
-            (headline, text, action) = ("", "", "");
+            (headline, text, action) = ("", "", null);
         }
 
         // An expired request is not the same as never having asked: lead with that, and offer
