@@ -57,6 +57,7 @@ public static class OpenStepPlist
         NSDictionary d => new PlistValue.Dict(d.ToDictionary(e => e.Key, e => From(e.Value))),
         NSArray a => new PlistValue.Array(a.Select(From).ToList()),
         NSString s => new PlistValue.Str(s.Content),
+        NSData data => new PlistValue.Str("<" + Convert.ToHexString(data.Bytes).ToLowerInvariant() + ">"),
         _ => new PlistValue.Str(value.ToString() ?? ""),
     };
 }
