@@ -200,17 +200,7 @@ public static class AccountRoutes
             a.ApprovalDeadline = DateTimeOffset.UtcNow.AddMinutes(-1);
         }));
 
-        app.MapBuildListPlaceholder();
     }
-
-    /// <summary>
-    /// PLACEHOLDER for the account branch only: the dashboard also lists builds, and the builds
-    /// stand-in serves the real route. Drop this method and its call when both are merged.
-    /// </summary>
-    public static void MapBuildListPlaceholder(this WebApplication app) =>
-        app.MapGet("/api/v1/me/builds", (HttpContext http, StubWorld w, int skip, int take) => w.Authed(http) is null
-            ? StubWorld.Unauthorized()
-            : Results.Ok(new Page<BuildDto>([], 0, skip, take)));
 
     /// <summary>The server's password rule: 8 characters, upper and lower case, a digit and a symbol.</summary>
     private static bool Weak(string password) =>

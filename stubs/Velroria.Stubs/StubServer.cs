@@ -22,6 +22,7 @@ public static class StubServer
         app.MapAccountRoutes();
         app.MapAscRoutes();
         app.MapAppStoreConnectApi();
+        app.MapBuildRoutes();
         return app;
     }
 
