@@ -48,4 +48,40 @@ public sealed partial class SettingsPage : Page
         _checked = true;
         Render();
     }
+
+    /// <summary>
+    /// The theme, the App Store Connect API key once the account is known to be signed in, and
+    /// About. Nothing else needs an account, so the page works signed out.
+    /// </summary>
+    private void Render()
+    {
+        SettingsUi.Reset(Body);
+        Body.Children.Add(SettingsUi.Header("Settings", null, null, "SettingsTitle"));
+
+        var theme = new ComboBox { ItemsSource = ClientConfig.Themes, MinWidth = 160 };
+        theme.SelectedIndex = Array.IndexOf(ClientConfig.Themes, AppHost.CurrentTheme);
+        SettingsUi.Id(theme, "ThemeBox");
+        theme.SelectionChanged += (_, _) =>
+        {
+            if (theme.SelectedItem is string name && name != AppHost.CurrentTheme) AppHost.SetTheme(name);
+        };
+        Body.Children.Add(SettingsUi.Section("Appearance", "AppearanceSection"));
+        Body.Children.Add(SettingsUi.Card(
+            SettingsUi.Row("\uE790", "Theme", "Light, Dark, or the same as Windows (System).", theme, "ThemeTitle")));
+
+        if (_checked && _snap.SignedIn)
+        {
+            Body.Children.Add(SettingsUi.Section("App Store Connect", "AppStoreConnectSection"));
+            Body.Children.Add(SettingsUi.Card(_snap.HasApiKey
+                ? SettingsUi.NavRow("\uE8D7", "Edit API Key", "Change the key Velroria signs and uploads your builds with.", null,
+                    () => AppHost.Forward(Frame, typeof(ApiKeyPage), "edit"), "EditApiKey")
+                : SettingsUi.NavRow("\uE8D7", "Add API Key", "Velroria needs an App Store Connect API key to build your applications.", null,
+                    () => AppHost.Forward(Frame, typeof(ApiKeyPage)), "AddApiKey")));
+        }
+
+        Body.Children.Add(SettingsUi.Section("About", "AboutSection"));
+        Body.Children.Add(SettingsUi.Card(
+            SettingsUi.NavRow("\uE946", "About Velroria", "Version " + AboutPage.Version, null,
+                () => AppHost.Forward(Frame, typeof(AboutPage)), "OpenAbout")));
+    }
 }
