@@ -265,7 +265,7 @@ public class AscTests(StubsFixture stubs)
     {
         var account = stubs.World.Accounts[(await app.Api.GetSubscriptionAsync()).Email!];
         var key = await IssueKeyAsync(account);
-        account.ApiKey = key;
+        await app.Api.SubmitApiKeyAsync(key);
         return (account, key);
     }
 
