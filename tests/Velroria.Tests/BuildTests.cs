@@ -205,23 +205,19 @@ public class BuildTests(StubsFixture stubs)
     {
         var w = await GitWorld.CreateAsync();
         var app = await stubs.SignedInAsync(approved: true, paid: true);
-        var uploads = new List<StoreUpload>();
-        var email = (await app.Api.GetSubscriptionAsync()).Email;
-        void Listen(StubAccount a, StoreUpload u) { if (a.Email == email) uploads.Add(u); }
-        stubs.World.StoreUploaded += Listen;
-        try
-        {
-            var build = await app.Builds.StartAsync(new StartBuildOptions(w.Clone, Destination: DistributionText.Wire));
-            app.Distributions.Remember(build.JobId, Distribution.TestFlight);
-            var done = await FinishAsync(app, build.JobId);
+        using var key = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
+        await app.Api.SubmitApiKeyAsync(new SubmitApiKeyRequest("ABCDE12345", Guid.NewGuid().ToString(), key.ExportPkcs8PrivateKeyPem()));
 
-            Assert.Equal("Uploaded to App Store Connect", DashboardModel.StageLabel(done));
-            Assert.Equal(new StoreUpload("com.example.app", "1.2", "1"), Assert.Single(uploads));
-            Assert.Null(await app.Builds.EnsureDownloadedAsync(done));
-            Assert.Equal("Uploaded to TestFlight", DistributionText.Uploaded(app.Distributions.For(done.JobId)));
-            Assert.Equal(Distribution.AppStoreConnect, app.Distributions.For(Guid.NewGuid()));
-        }
-        finally { stubs.World.StoreUploaded -= Listen; }
+        var build = await app.Builds.StartAsync(new StartBuildOptions(w.Clone, Destination: DistributionText.Wire));
+        app.Distributions.Remember(build.JobId, Distribution.TestFlight);
+        var done = await FinishAsync(app, build.JobId);
+
+        Assert.Equal("Uploaded to App Store Connect", DashboardModel.StageLabel(done));
+        var uploaded = Assert.Single((await app.Api.GetAscOverviewAsync("com.example.app")).Builds);
+        Assert.Equal(("1", "1.2"), (uploaded.Version, uploaded.TrainVersion));
+        Assert.Null(await app.Builds.EnsureDownloadedAsync(done));
+        Assert.Equal("Uploaded to TestFlight", DistributionText.Uploaded(app.Distributions.For(done.JobId)));
+        Assert.Equal(Distribution.AppStoreConnect, app.Distributions.For(Guid.NewGuid()));
     }
 
     [Fact]
