@@ -25,6 +25,12 @@ public sealed record DeployOutcome(
     bool Launched = false,
     string? LaunchNote = null);
 
+/// <summary>A connected device's iOS version, e.g. "17.5".</summary>
+public sealed record IosVersion(string ProductVersion);
+
+/// <summary>Whether Developer Mode is on, and how long the device took to answer.</summary>
+public readonly record struct DeveloperModeReading(bool DeveloperMode, double WaitedSeconds);
+
 /// <summary>
 /// The round trip the product is: clone this repo, ask the server to build it,
 /// wait, and hand back the IPA. Same flow whether the customer asks, the agent
@@ -214,6 +220,24 @@ public sealed class BuildService
     /// </summary>
     public Task<DeviceSnapshot> GetDeviceSnapshotAsync(CancellationToken ct = default)
         => devices.SnapshotAsync(ct);
+
+    /// <summary>The device's iOS version; null when it cannot be read.</summary>
+    public async Task<IosVersion?> GetIosVersionAsync(string udid, CancellationToken ct = default)
+    {
+        string version = await devices.ProductVersionAsync(udid, ct);
+        return version.Length == 0 ? null : new IosVersion(version);
+    }
+
+    /// <summary>
+    /// Whether Developer Mode is on (always on where iOS has no such gate); null when the
+    /// device did not say, for instance before it trusts this PC.
+    /// </summary>
+    public async Task<DeveloperModeReading?> GetDeveloperModeAsync(string udid, CancellationToken ct = default)
+    {
+        var asked = System.Diagnostics.Stopwatch.StartNew();
+        DeveloperModeStatus status = await devices.DeveloperModeStatusAsync(udid, ct);
+        return status.On is { } on ? new DeveloperModeReading(on, asked.Elapsed.TotalSeconds) : null;
+    }
 
     /// <summary>
     /// Registers the first connected device with the server and returns it.
