@@ -20,6 +20,7 @@ public static class StubServer
 
         var app = builder.Build();
         app.MapAccountRoutes();
+        app.MapDeviceRoutes();
         return app;
     }
 
