@@ -23,6 +23,7 @@ public static class StubServer
         app.MapAscRoutes();
         app.MapAppStoreConnectApi();
         app.MapBuildRoutes();
+        app.MapDeviceRoutes();
         return app;
     }
 
