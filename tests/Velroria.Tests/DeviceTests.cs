@@ -62,16 +62,20 @@ public class DeviceTests(StubsFixture stubs)
     }
 
     [Fact]
-    public async Task A_downloaded_build_is_installed_and_launched()
+    public async Task A_finished_build_is_downloaded_installed_and_launched()
     {
         using var rig = new Rig(Phone);
-        var deploy = rig.Deploy("com.example.demo");
+        var w = await GitWorld.CreateAsync();
+        var app = await stubs.SignedInAsync(approved: true, paid: true, app: rig.App(stubs));
+        var build = await app.Builds.StartAsync(new StartBuildOptions(w.Clone));
+        await app.Builds.WaitAsync(build.JobId, TimeSpan.FromSeconds(60), TimeSpan.FromMilliseconds(100));
 
-        var outcome = await deploy.Run();
+        var outcome = await app.Builds.DeployAsync(build.JobId);
 
         Assert.True(outcome.Ok, outcome.Message);
-        Assert.Equal(("Installed on Ana's iPhone.", "com.example.demo", true), (outcome.Message, outcome.BundleId, outcome.Launched));
-        Assert.Contains("com.example.demo", rig.Devices.Installed(Phone.Udid));
+        Assert.Equal(("Installed on Ana's iPhone.", "com.example.app", true), (outcome.Message, outcome.BundleId, outcome.Launched));
+        Assert.True(File.Exists(outcome.IpaPath));
+        Assert.Contains("com.example.app", rig.Devices.Installed(Phone.Udid));
     }
 
     // ----- the rules the jobs rest on ---------------------------------------------------------
