@@ -50,7 +50,12 @@ internal static class AppHost
             case AccountStage.NeedsKey:
                 Forward(frame, typeof(ApiKeyPage));
                 break;
-            default:
+            // Requesting membership (again, or after an expired request) and adding payment
+            // details are the one checkout; a ready account has nothing to do.
+            case AccountStage.NeedsMembership:
+            case AccountStage.NotActive:
+            case AccountStage.AwaitingApproval:
+            case AccountStage.NeedsPayment:
                 await SubscribeNowAsync();
                 break;
         }

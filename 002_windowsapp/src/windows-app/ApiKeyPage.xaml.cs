@@ -123,7 +123,9 @@ public sealed partial class ApiKeyPage : Page
 
     private void OnP8TextChanged(object sender, TextChangedEventArgs e)
     {
-        if (_loadingKeyText) return;
+        // TextChanged arrives after the file's text is set (and with the box's own line
+        // endings), so the same text is not a paste over the file.
+        if (_loadingKeyText || P8Box.Text.ReplaceLineEndings() == _form.PrivateKeyText.ReplaceLineEndings()) return;
         _form.PrivateKeyText = P8Box.Text;
     }
 

@@ -110,7 +110,7 @@ public sealed partial class AccountPage : Page
     private void Render()
     {
         SettingsUi.Reset(Body);
-        Body.Children.Add(SettingsUi.Header("Account", null, null, id: "AccountTitle"));
+        Body.Children.Add(SettingsUi.Header("Account", null, null, titleId: "AccountTitle"));
         Body.Children.Add(_error);
         Body.Children.Add(_message);
 
@@ -258,7 +258,7 @@ public sealed partial class AccountPage : Page
         var balanceRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
         balanceRow.Children.Add(SettingsUi.Value(o.CreditBalance, "CreditBalance"));
         balanceRow.Children.Add(SettingsUi.ActionButton("Refresh",
-            () => Do(Reload), id: "RefreshCredits", symbol: "\uE72C"));
+            () => Do(Reload), id: "RefreshCredits", glyph: "\uE72C"));
 
         var rows = new System.Collections.Generic.List<UIElement>
         {
@@ -353,7 +353,7 @@ public sealed partial class AccountPage : Page
         grid.Children.Add(details);
 
         var buttons = new StackPanel { Orientation = Orientation.Vertical, Spacing = 8, VerticalAlignment = VerticalAlignment.Center };
-        if (o.ActionText is { } action)
+        if (o.ActionText is { Length: > 0 } action)
         {
             buttons.Children.Add(SettingsUi.ActionButton(action,
                 () => Do(() => AppHost.RunAccountActionAsync(o.Stage, XamlRoot, Frame)), id: "AccountAction", true));
@@ -361,7 +361,7 @@ public sealed partial class AccountPage : Page
         else if (o.ShowCheckStatus)
         {
             buttons.Children.Add(SettingsUi.ActionButton("Check Status", () => Do(Reload),
-                id: "CheckStatus", symbol: "\uE72C"));
+                id: "CheckStatus", glyph: "\uE72C"));
         }
         Grid.SetColumn(buttons, 2);
         grid.Children.Add(buttons);

@@ -85,7 +85,7 @@ public sealed partial class SubscriptionPage : Page
     {
         SettingsUi.Reset(Body);
         Body.Children.Add(SettingsUi.Header("Manage Plan", "Pick the plan that fits how you build.",
-            onBack: () => AppHost.GoBack(Frame), accessId: "SubscriptionTitle"));
+            back: () => AppHost.GoBack(Frame), titleId: "SubscriptionTitle"));
         Body.Children.Add(_error);
         Body.Children.Add(_message);
 
@@ -245,9 +245,9 @@ public sealed partial class SubscriptionPage : Page
             Margin = new Thickness(0, 8, 0, 0),
         };
         billing.Children.Add(SettingsUi.ActionButton("Manage Payment Methods",
-            () => Do(ManagePaymentMethodsAsync), "ManagePaymentMethods", primary: false));
+            () => Do(ManagePaymentMethodsAsync), "ManagePaymentMethods", accent: false));
         var cancel = SettingsUi.ActionButton("Cancel Subscription",
-            () => Do(CancelSubscriptionAsync), "CancelSubscriptionButton", primary: false);
+            () => Do(CancelSubscriptionAsync), "CancelSubscriptionButton", accent: false);
         cancel.IsEnabled = o.IsPaying;
         billing.Children.Add(cancel);
 
