@@ -353,7 +353,7 @@ public sealed partial class AccountPage : Page
         grid.Children.Add(details);
 
         var buttons = new StackPanel { Orientation = Orientation.Vertical, Spacing = 8, VerticalAlignment = VerticalAlignment.Center };
-        if (o.ActionText is { Length: > 0 } action)
+        if (o.ActionText is { } action)
         {
             buttons.Children.Add(SettingsUi.ActionButton(action,
                 () => Do(() => AppHost.RunAccountActionAsync(o.Stage, XamlRoot, Frame)), id: "AccountAction", true));
