@@ -50,7 +50,7 @@ public sealed partial class SettingsPage : Page
     }
 
     /// <summary>
-    /// The theme, the App Store Connect API key once the account is known to be signed in, and
+    /// The theme, the App Store Connect API key once the account is known to have one, and
     /// About. Nothing else needs an account, so the page works signed out.
     /// </summary>
     private void Render()
@@ -69,14 +69,12 @@ public sealed partial class SettingsPage : Page
         Body.Children.Add(SettingsUi.Card(
             SettingsUi.Row("\uE790", "Theme", "Light, Dark, or the same as Windows (System).", theme, "ThemeTitle")));
 
-        if (_checked && _snap.SignedIn)
+        if (_checked && _snap.SignedIn && _snap.HasApiKey)
         {
             Body.Children.Add(SettingsUi.Section("App Store Connect", "AppStoreConnectSection"));
-            Body.Children.Add(SettingsUi.Card(_snap.HasApiKey
-                ? SettingsUi.NavRow("\uE8D7", "Edit API Key", "Change the key Velroria signs and uploads your builds with.", null,
-                    () => AppHost.Forward(Frame, typeof(ApiKeyPage), "edit"), "EditApiKey")
-                : SettingsUi.NavRow("\uE8D7", "Add API Key", "Velroria needs an App Store Connect API key to build your applications.", null,
-                    () => AppHost.Forward(Frame, typeof(ApiKeyPage)), "AddApiKey")));
+            Body.Children.Add(SettingsUi.Card(
+                SettingsUi.NavRow("\uE8D7", "Edit API Key", "Change the key Velroria signs and uploads your builds with.", null,
+                    () => AppHost.Forward(Frame, typeof(ApiKeyPage), "edit"), "EditApiKey")));
         }
 
         Body.Children.Add(SettingsUi.Section("About", "AboutSection"));
