@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Reflection;
 using Velroria.RepoSync;
 
@@ -135,17 +134,8 @@ public class RepoSyncTests
 
     private static string Head(string repo) => Git(repo, "rev-parse", "main").Trim();
 
-    private static string Git(string dir, params string[] args)
-    {
-        var start = new ProcessStartInfo("git") { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var arg in args) start.ArgumentList.Add(arg);
-        using var git = Process.Start(start)!;
-        var output = git.StandardOutput.ReadToEnd();
-        var error = git.StandardError.ReadToEnd();
-        git.WaitForExit();
-        Assert.True(git.ExitCode == 0, $"git {string.Join(' ', args)}: {error}");
-        return output;
-    }
+    // The synchronous tests' way to the shared git helper.
+    private static string Git(string dir, params string[] args) => GitWorld.Git(dir, args).GetAwaiter().GetResult();
 
     private static Timer? TimerOf(RepoSyncScheduler scheduler) =>
         (Timer?)typeof(RepoSyncScheduler).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(scheduler);

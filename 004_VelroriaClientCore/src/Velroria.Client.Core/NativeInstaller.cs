@@ -13,8 +13,6 @@ namespace Velroria.Client;
 // device and put an app on it, without them.
 public sealed class NativeInstaller(UsbMuxClient usb, string lockdownDir)
 {
-    private const int LockdownPort = 62078;
-
     // null when the device cannot be asked: not attached, not trusted, or it did not answer.
     public async Task<bool?> DeveloperModeAsync(string udid, CancellationToken ct = default)
     {
@@ -36,7 +34,7 @@ public sealed class NativeInstaller(UsbMuxClient usb, string lockdownDir)
     {
         try
         {
-            await using var lockdown = await ConnectAsync(udid, LockdownPort, ct);
+            await using var lockdown = await ConnectAsync(udid, UsbMuxClient.LockdownPort, ct);
             var reply = await Lockdown.RequestAsync(lockdown, Lockdown.Request("GetValue", ("Key", "ProductVersion")), ct);
             return reply.ObjectForKey("Value")?.ToString() ?? "";
         }
@@ -106,7 +104,7 @@ public sealed class NativeInstaller(UsbMuxClient usb, string lockdownDir)
             throw new DeviceRefusedException("No pairing record for this device: it has not trusted this PC.");
         var pair = (NSDictionary)PropertyListParser.Parse(path);
 
-        var lockdown = await ConnectAsync(udid, LockdownPort, ct);
+        var lockdown = await ConnectAsync(udid, UsbMuxClient.LockdownPort, ct);
         var reply = await Lockdown.RequestAsync(lockdown, Lockdown.Request("StartSession",
             ("HostID", pair["HostID"].ToString()!), ("SystemBUID", pair["SystemBUID"].ToString()!)), ct);
         if (reply.ObjectForKey("Error") is { } error)

@@ -13,7 +13,8 @@ public sealed class UsbMuxClient(IPEndPoint? endpoint = null)
     /// Where Apple Mobile Device Service listens on Windows.
     public static readonly IPEndPoint DefaultEndpoint = new(IPAddress.Loopback, 27015);
 
-    private const int LockdownPort = 62078;
+    /// lockdownd's port on every device.
+    internal const int LockdownPort = 62078;
     private readonly IPEndPoint _endpoint = endpoint ?? DefaultEndpoint;
 
     // null when the service is not there.
