@@ -128,6 +128,7 @@ public class AscTests(StubsFixture stubs)
     {
         Assert.Equal("No Versions Yet", SubmissionModel.Current([], []).Title);
         var start = DateTimeOffset.UtcNow;
+        Assert.Equal("No Versions Yet", SubmissionModel.Current([], [new("s0", "IOS", "COMPLETE", start, ["0.9"])]).Title);
         AscVersionDto[] versions = [new("v1", "1.0", "IOS", "WAITING_FOR_REVIEW", start, null),
             new("v2", "1.1", "IOS", "PREPARE_FOR_SUBMISSION", start.AddDays(1), null)];
         AscReviewSubmissionDto[] waiting = [new("s1", "IOS", "WAITING_FOR_REVIEW", start, ["1.0"])];

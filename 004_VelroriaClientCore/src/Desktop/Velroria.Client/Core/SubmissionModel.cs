@@ -107,7 +107,8 @@ public static class SubmissionModel
                 name == null ? StateName(live.State) : "Version " + name + ": " + StateName(live.State),
                 Explain(live.State), Tone(live.State));
         }
-        return Describe(versions.OrderByDescending(v => v.CreatedDate ?? DateTimeOffset.MinValue).First());
+        return versions.Count == 0 ? Current(versions, [])
+            : Describe(versions.OrderByDescending(v => v.CreatedDate ?? DateTimeOffset.MinValue).First());
     }
 
     private static StatusLine Describe(AscVersionDto v) => new(
