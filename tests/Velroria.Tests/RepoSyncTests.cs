@@ -112,6 +112,20 @@ public class RepoSyncTests
         Assert.Equal(last with { LastError = error.Message }, new FileRepoSyncStateStore(StatePath).Load().Status);
     }
 
+    [Fact]
+    public void A_pull_that_ends_in_merge_conflicts_is_recorded_as_a_failure()
+    {
+        var sync = Connected();
+        var last = sync.SyncNow();
+        Push("README.md", "theirs");
+        File.WriteAllText(Path.Combine(Local, "README.md"), "ours");
+        Git(Local, "-c", "user.name=Me", "-c", "user.email=me@example.com", "commit", "-q", "-am", "Ours");
+
+        var error = Assert.Throws<RepoSyncException>(() => sync.SyncNow());
+
+        Assert.Equal(last with { LastError = error.Message }, new FileRepoSyncStateStore(StatePath).Load().Status);
+    }
+
     /// <summary>A bare origin on main holding one commit.</summary>
     private string Origin()
     {
@@ -121,11 +135,11 @@ public class RepoSyncTests
     }
 
     /// <summary>A second clone commits a file and pushes it; returns the new head.</summary>
-    private string Push(string file)
+    private string Push(string file, string? text = null)
     {
         var work = Path.Combine(_root, "work-" + Guid.NewGuid().ToString("N"));
         Git(_root, "clone", "-q", OriginPath, work);
-        File.WriteAllText(Path.Combine(work, file), file);
+        File.WriteAllText(Path.Combine(work, file), text ?? file);
         Git(work, "add", file);
         Git(work, "-c", "user.name=Dev", "-c", "user.email=dev@example.com", "commit", "-q", "-m", "Add " + file);
         Git(work, "push", "-q", "origin", "HEAD:main");

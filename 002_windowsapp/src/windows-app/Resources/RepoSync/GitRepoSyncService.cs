@@ -108,7 +108,10 @@ public sealed class GitRepoSyncService
 
         var pullOptions = new PullOptions { FetchOptions = fetchOptions };
         var signature = new Signature("Velroria", "sync@repo-sync.example", DateTimeOffset.Now);
-        Commands.Pull(repo, signature, pullOptions);
+        if (Commands.Pull(repo, signature, pullOptions).Status == MergeStatus.Conflicts)
+        {
+            throw new RepoSyncException("The pull ended in merge conflicts. Resolve them in the local folder, then sync again.");
+        }
 
         return ReadStatus(repo);
     }
