@@ -116,7 +116,7 @@ public sealed partial class SubscriptionPage : Page
 
     // -- The plans ------------------------------------------------------------
 
-    private string _planKey = "";
+    private string? _planKey;
 
     /// <summary>
     /// The key of the plan the account is on. Basic's key is "" — "not on any plan" rather
