@@ -26,7 +26,6 @@ public sealed record GitAccessDto(
     string? InstallUrl);
 
 // A plan the client may buy or move to.
-#nullable enable
 public sealed record PlanDto(
     string Key,
     string Name,
@@ -40,7 +39,6 @@ public sealed record CatalogDto(
     IReadOnlyList<PlanDto> Plans,
     IReadOnlyList<CreditPackDto> CreditPacks,
     string BillingPortalUrl);
-#nullable restore
 
 /// <summary>One selectable Xcode version as reported by the server.</summary>
 public sealed record XcodeVersionDto(

@@ -1,5 +1,3 @@
-using System;
-
 namespace Velroria.Contracts;
 
 public sealed record SignupRequest(string Email, string DisplayName);
