@@ -66,7 +66,7 @@ public static class AccountModel
     /// any free rebuilds they have been granted.</summary>
     public static string CreditBalance(AllowanceDto a)
     {
-        var parts = new System.Collections.Generic.List<string>
+        var parts = new List<string>
             { a.CreditMinutes > 0 ? $"{a.CreditMinutes:0.##} build minutes" : "No credit" };
         if (a.FreeRebuildCredits > 0)
             parts.Add($"{a.FreeRebuildCredits} free rebuild{(a.FreeRebuildCredits == 1 ? "" : "s")}");
@@ -76,7 +76,7 @@ public static class AccountModel
     /// <summary>The whole account state for a snapshot + the response. The clock is injectable so
     /// the deadline states can be tested.</summary>
     public static AccountOverview Build(DashboardSnapshot snap, SubscriptionDto sub, AllowanceDto allowance,
-        System.Collections.Generic.IReadOnlyList<CreditPackDto>? packs = null, DateTimeOffset? at = null,
+        IReadOnlyList<CreditPackDto>? packs = null, DateTimeOffset? at = null,
         CatalogDto? catalog = null)
     {
         var now = at ?? DateTimeOffset.UtcNow;
@@ -120,7 +120,7 @@ public static class AccountModel
         var plans = catalog?.Plans.Select(p => new PlanOption(
                             p.Key, p.Name, PriceText(p.MonthlyPriceDollars), p.Summary, p.Features,
                             PlanMinutesText(p.WindowMinutes))).ToList()
-                        ?? new System.Collections.Generic.List<PlanOption>();
+                        ?? new List<PlanOption>();
 
         // The plan the user is on: the offered plan with their plan key; when no offered plan
         // matches, the first offered plan is the best label there is.
@@ -129,8 +129,8 @@ public static class AccountModel
 
 
         // The meter only means something while they can use the app.
-        var onTrack = state == SubscriptionState.Subscribed && allowance.WindowMinutesTotal > 0;
-        var pct = onTrack ? RunMeter.SessionPercent(allowance.WindowMinutesTotal, allowance.WindowMinutesUsed) : 0d;
+        var hasUsage = state == SubscriptionState.Subscribed && allowance.WindowMinutesTotal > 0;
+        var pct = hasUsage ? RunMeter.SessionPercent(allowance.WindowMinutesTotal, allowance.WindowMinutesUsed) : 0d;
 
         return new AccountOverview(
             Email: sub.Email,
@@ -146,18 +146,17 @@ public static class AccountModel
             PlanName: current?.Name ?? "",
             PlanPrice: current?.Price ?? "",
             NoteLine: NoteLine(sub, now),
-            HasUsage: onTrack,
+            HasUsage: hasUsage,
             UsagePercent: pct,
-            UsageText: onTrack ? RunMeter.PercentText(pct) : "",
-            UsageCaption: onTrack ? RunMeter.SessionCaption(allowance.WindowEnd, DashboardModel.SessionExtrasFor(allowance)) : "",
+            UsageText: hasUsage ? RunMeter.PercentText(pct) : "",
+            UsageCaption: hasUsage ? RunMeter.SessionCaption(allowance.WindowEnd, DashboardModel.SessionExtrasFor(allowance)) : "",
             UsageLevel: RunMeter.Level(pct),
             FreeAccess: sub.SubscriptionBypass,
             HasApiKey: sub.HasApiKey,
             CreditBalance: CreditBalance(allowance),
             // The catalog's credit packs, or the separately loaded packs when there is no catalog.
-            Credits: System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(
-                catalog?.CreditPacks ?? packs ?? System.Array.Empty<CreditPackDto>(), p =>
-                    new CreditOption(p.PackId, p.Label, p.Dollars, MinutesText(p.BuildMinutes)))),
+            Credits: (catalog?.CreditPacks ?? packs ?? Array.Empty<CreditPackDto>()).Select(p =>
+                    new CreditOption(p.PackId, p.Label, p.Dollars, MinutesText(p.BuildMinutes))).ToList(),
             Plans: plans,
             PortalUrl: BillingPortal.SafeUrl(catalog?.BillingPortalUrl)?.AbsoluteUri,
             CurrentPlanKey: current?.Key,
@@ -168,18 +167,18 @@ public static class AccountModel
     /// <summary>Loads the subscription, the allowance and the billing catalog. A failed catalog
     /// read (offline, or an older engine) does not lock the whole account away: the credit packs
     /// are then loaded on their own, and the page is built from whatever arrived.</summary>
-    public static async System.Threading.Tasks.Task<AccountOverview> LoadAsync(AppServices app, DashboardSnapshot snap, System.Threading.CancellationToken ct = default)
+    public static async Task<AccountOverview> LoadAsync(AppServices app, DashboardSnapshot snap, CancellationToken ct = default)
     {
         var sub = await app.Api.GetSubscriptionAsync(ct);
         var allowance = await app.Api.GetAllowanceAsync(ct);
         CatalogDto? catalog = null;
-        System.Collections.Generic.IReadOnlyList<CreditPackDto> packs = System.Array.Empty<CreditPackDto>();
+        IReadOnlyList<CreditPackDto> packs = Array.Empty<CreditPackDto>();
         try { catalog = await app.Api.GetCatalogAsync(ct); }
-        catch (System.Exception ex) when (ex is VelroriaApiException or System.Net.Http.HttpRequestException)
+        catch (Exception ex) when (ex is VelroriaApiException or HttpRequestException)
         {
             // Top-ups should still work when an older engine has no billing catalog yet.
             try { packs = await app.Api.GetCreditPacksAsync(ct); }
-            catch (System.Exception p) when (p is VelroriaApiException or System.Net.Http.HttpRequestException) { }
+            catch (Exception inner) when (inner is VelroriaApiException or HttpRequestException) { }
         }
         return Build(snap, sub, allowance, packs, catalog: catalog);
     }

@@ -19,7 +19,7 @@ public sealed class ProjectStore
 
     public ProjectStore(string directory) => _directory = directory;
 
-    private string PathOf => System.IO.Path.Combine(_directory, "projects.json");
+    private string PathOf => Path.Combine(_directory, "projects.json");
 
     /// <summary>What's saved, possibly nothing; a damaged file reads as an empty
     /// list (and is overwritten on the next save) rather than failing start-up.</summary>
@@ -27,8 +27,8 @@ public sealed class ProjectStore
     {
         try
         {
-            return System.IO.File.Exists(PathOf)
-                ? JsonSerializer.Deserialize<List<ProjectEntry>>(System.IO.File.ReadAllText(PathOf)) ?? []
+            return File.Exists(PathOf)
+                ? JsonSerializer.Deserialize<List<ProjectEntry>>(File.ReadAllText(PathOf)) ?? []
                 : [];
         }
         catch (JsonException) { return []; }
@@ -36,8 +36,8 @@ public sealed class ProjectStore
 
     public void Save(IReadOnlyList<ProjectEntry> projects)
     {
-        System.IO.Directory.CreateDirectory(_directory);
-        System.IO.File.WriteAllText(PathOf, JsonSerializer.Serialize(projects));
+        Directory.CreateDirectory(_directory);
+        File.WriteAllText(PathOf, JsonSerializer.Serialize(projects));
     }
 }
 
@@ -46,7 +46,7 @@ public sealed class ProjectStore
 /// repository: either way you end up with a local folder the build will sync,
 /// and a saved entry you can start from on the next launch.
 /// </summary>
-public sealed partial class ProjectService(ProjectStore store, GitSync git, IProcessRunner run)
+public sealed partial class ProjectService(ProjectStore store, GitSync git, IProcessRunner runner)
 {
     /// <summary>
     /// Project names are capped at 60 characters; the client rejects longer
@@ -194,7 +194,7 @@ public sealed partial class ProjectService(ProjectStore store, GitSync git, IPro
 
         // Never prompt for credentials: the GUI has nowhere to answer one, and a
         // prompt would simply hang the clone until it times out.
-        var result = await run.RunAsync("git",
+        var result = await runner.RunAsync("git",
             ["clone", "--", url, target],
             parentFolder,
             new Dictionary<string, string> { ["GIT_TERMINAL_PROMPT"] = "0" },
@@ -272,16 +272,16 @@ public static class RunMeter
     {
         var runTime = runStart is null ? None : FormatClock((runEnd ?? now) - runStart.Value);
         if (build is null) return new Reading(runTime, None, 0);
-        (string BuildTime, double Live) ts;
+        (string BuildTime, double Live) buildClock;
         if (build.BuildMinutes is { } m)
-            ts = (FormatClock(TimeSpan.FromMinutes((double)m)), 0);
+            buildClock = (FormatClock(TimeSpan.FromMinutes((double)m)), 0);
         else if (build.StartedAt is { } start)
         {
             var live = Math.Max(0, ((build.FinishedAt ?? now) - start).TotalMinutes);
-            ts = (FormatClock(TimeSpan.FromMinutes(live)), build.Active ? live : 0);
+            buildClock = (FormatClock(TimeSpan.FromMinutes(live)), build.Active ? live : 0);
         }
-        else ts = ("00:00", 0);
-        return new Reading(runTime, ts.BuildTime, ts.Live);
+        else buildClock = ("00:00", 0);
+        return new Reading(runTime, buildClock.BuildTime, buildClock.Live);
     }
 
     /// <summary>mm:ss under an hour, h:mm:ss past it.</summary>

@@ -177,13 +177,13 @@ public static class AnalyticsText
     /// Display name for a failure stage id.
     public static string Stage(string stage) => stage switch
     {
-        "fetch" => "Fetching Source",
-        "build" => "Compiling",
-        "sign" => "Signing",
-        "export" => "Exporting",
-        "artifact-upload" => "Uploading Build",
-        "store-upload" => "Uploading to App Store Connect",
-        "validation" => "Validation",
+        FailureStages.Fetch => "Fetching Source",
+        FailureStages.Build => "Compiling",
+        FailureStages.Sign => "Signing",
+        FailureStages.Export => "Exporting",
+        FailureStages.ArtifactUpload => "Uploading Build",
+        FailureStages.StoreUpload => "Uploading to App Store Connect",
+        FailureStages.Validation => "Validation",
         _ => "Unknown"
     };
 }

@@ -71,8 +71,8 @@ public sealed class BuildService
         {
             SubscriptionDto subscription = await api.GetSubscriptionAsync(ct);
             if (subscription.PaymentRequired)
-                throw new VelroriaApiException(402, "payment_required", subscription.Message);
-            throw new VelroriaApiException(402, "allowance_exhausted", allowance.Reason ?? "You cannot build right now.");
+                throw new VelroriaApiException(402, ErrorCodes.PaymentRequired, subscription.Message);
+            throw new VelroriaApiException(402, ErrorCodes.AllowanceExhausted, allowance.Reason ?? "You cannot build right now.");
         }
 
         GitState state = await git.GetStateAsync(o.RepoDir, ct);
@@ -84,7 +84,7 @@ public sealed class BuildService
             try { pf = await api.PreflightAsync(repoUrl, o.Destination, ct); }
             catch (VelroriaApiException ex) when (ex.Status == 404) { /* refused at start anyway */ }
             if (pf is not null && !pf.CanStart)
-                throw new VelroriaApiException(402, pf.Code ?? "allowance_exhausted", pf.Reason ?? "You cannot build right now.");
+                throw new VelroriaApiException(402, pf.Code ?? ErrorCodes.AllowanceExhausted, pf.Reason ?? "You cannot build right now.");
         }
 
         DetectedProject project = ProjectDetector.Detect(state.Root, o.Scheme, o.ProjectPath);

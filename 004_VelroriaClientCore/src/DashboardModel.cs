@@ -90,21 +90,21 @@ public sealed class DashboardModel(AppServices app)
             _ => "Cancelled",
         };
         string clock = b.BuildMinutes is { } m ? $"  {m:0.#} min" : "";
-        string viaRow = b.InitiatedBy switch { InitiatedBy.McpClaude => "  by Claude", InitiatedBy.McpCodex => "  by Codex", InitiatedBy.McpCursor => "  by Cursor", _ => "" };
-        bool resumable = !BuildService.IsTerminal(b.Status);
+        string byAgent = b.InitiatedBy switch { InitiatedBy.McpClaude => "  by Claude", InitiatedBy.McpCodex => "  by Codex", InitiatedBy.McpCursor => "  by Cursor", _ => "" };
+        bool active = !BuildService.IsTerminal(b.Status);
         string detail = $"{b.Branch}  ·  {b.CreatedAt.ToLocalTime():g}";
         if (b.BuildMinutes is { } m2) detail += $"  ·  {m2:0.#} min";
-        if (viaRow.Length > 0) detail = detail + "  ·  " + viaRow.Trim();
+        if (byAgent.Length > 0) detail = detail + "  ·  " + byAgent.Trim();
         return new BuildRow(
             JobId: b.JobId,
-            Text: $"{state}   {b.Branch}   {b.CreatedAt.ToLocalTime():g}{clock}{viaRow}",
+            Text: $"{state}   {b.Branch}   {b.CreatedAt.ToLocalTime():g}{clock}{byAgent}",
             Succeeded: b.Status == JobStatus.Succeeded,
             Failed: b.Status == JobStatus.Failed,
             RepoUrl: b.RepoUrl,
             Label: StageLabel(b),
             Detail: detail,
-            Active: resumable,
-            CanCancel: resumable,
+            Active: active,
+            CanCancel: active,
             Cancelled: b.Status == JobStatus.Cancelled,
             Details: Details(b),
             Reason: b.Status == JobStatus.Failed ? Reason(b) : null,

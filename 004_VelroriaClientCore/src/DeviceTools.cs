@@ -8,14 +8,14 @@ public sealed class DeviceTools
 {
     private readonly IAppleUsbProbe _probe;
     private readonly UsbMuxClient _usb;
-    private readonly string _lockdown;
+    private readonly string _lockdownDir;
 
     public DeviceTools(UsbMuxClient? usb = null, string? lockdownDir = null,
         IAppleUsbProbe? probe = null)
     {
         _probe = probe ?? new WmiAppleUsbProbe();
         _usb = usb ?? new UsbMuxClient();
-        _lockdown = lockdownDir ?? Path.Combine(
+        _lockdownDir = lockdownDir ?? Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
             "Apple", "Lockdown");
     }
@@ -46,17 +46,17 @@ public sealed class DeviceTools
     }
 
     private bool IsPaired(string udid) =>
-        File.Exists(Path.Combine(_lockdown, udid + ".plist"));
+        File.Exists(Path.Combine(_lockdownDir, udid + ".plist"));
 
     public async Task<IReadOnlyList<ConnectedDevice>> ListAsync(CancellationToken ct = default) =>
         (await SnapshotAsync(ct)).Devices;
 
     // Developer Mode is a gate, not a file, so say plainly when it is off.
     public Task<bool?> DeveloperModeAsync(string udid, CancellationToken ct = default) =>
-        new NativeInstaller(_usb, _lockdown).DeveloperModeAsync(udid, ct);
+        new NativeInstaller(_usb, _lockdownDir).DeveloperModeAsync(udid, ct);
 
     public Task<string> ProductVersionAsync(string udid, CancellationToken ct = default) =>
-        new NativeInstaller(_usb, _lockdown).ProductVersionAsync(udid, ct);
+        new NativeInstaller(_usb, _lockdownDir).ProductVersionAsync(udid, ct);
 
     // Developer Mode is an iOS 16+ gate. Where the gate does not exist, the
     // answer is reported as on.
@@ -74,7 +74,7 @@ public sealed class DeviceTools
     {
         if (!File.Exists(ipaPath))
             return new InstallResult(false, $"The build file is missing: {ipaPath}");
-        return await new NativeInstaller(_usb, _lockdown).InstallAsync(udid, ipaPath, ct: ct);
+        return await new NativeInstaller(_usb, _lockdownDir).InstallAsync(udid, ipaPath, ct: ct);
     }
 
     // Turns raw tool output into something that points at the fix.
@@ -97,10 +97,10 @@ public sealed class DeviceTools
             return "This iOS Device is not in the app's provisioning profile yet. " +
                    "Register the device, then build again.";
 
-        var tail = output.Trim();
-        return tail.Length == 0
+        var trimmed = output.Trim();
+        return trimmed.Length == 0
             ? "The install failed with no output."
-            : "Install failed: " + (tail.Length > 400 ? tail[..400] : tail);
+            : "Install failed: " + (trimmed.Length > 400 ? trimmed[..400] : trimmed);
     }
 }
 

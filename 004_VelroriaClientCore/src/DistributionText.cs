@@ -7,7 +7,7 @@ namespace Velroria.Client;
 /// one place so the account screen, the result panel and the library agree.
 public static class DistributionText
 {
-    public const BuildDestination Wire = BuildDestination.Store;
+    public const BuildDestination Destination = BuildDestination.Store;
 
     public static string Name(Distribution d) => d switch
     {

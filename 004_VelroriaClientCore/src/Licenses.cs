@@ -8,4 +8,4 @@ namespace Velroria.Client;
 public sealed record LicenseEntry(string Name, string Version, string License, string Url, string Text);
 
 /// <summary>A section of the licences page, with an introduction and its entries.</summary>
-public sealed record LicenseGroup(string Name, string Intro, System.Collections.Generic.IReadOnlyList<LicenseEntry> Items);
+public sealed record LicenseGroup(string Name, string Intro, IReadOnlyList<LicenseEntry> Items);

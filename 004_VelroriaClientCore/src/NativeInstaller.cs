@@ -168,10 +168,10 @@ public sealed class NativeInstaller(UsbMuxClient usb, string lockdownDir)
                 throw new DeviceRefusedException($"AFC error {BinaryPrimitives.ReadUInt64LittleEndian(reply)} writing {staged}.");
             return reply;
         }
-        static byte[] Path(string p) => Encoding.UTF8.GetBytes(p + "\0");
+        static byte[] PathBytes(string p) => Encoding.UTF8.GetBytes(p + "\0");
 
-        await Afc(0x09, Path("PublicStaging"));
-        var handle = (await Afc(0x0D, [.. BitConverter.GetBytes(3UL), .. Path(staged)]))[..8];
+        await Afc(0x09, PathBytes("PublicStaging"));
+        var handle = (await Afc(0x0D, [.. BitConverter.GetBytes(3UL), .. PathBytes(staged)]))[..8];
         await using (var file = File.OpenRead(ipaPath))
         {
             var chunk = new byte[1 << 20];

@@ -208,7 +208,7 @@ public class BuildTests(StubsFixture stubs)
         using var key = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
         await app.Api.SubmitApiKeyAsync(new SubmitApiKeyRequest("ABCDE12345", Guid.NewGuid().ToString(), key.ExportPkcs8PrivateKeyPem()));
 
-        var build = await app.Builds.StartAsync(new StartBuildOptions(w.Clone, Destination: DistributionText.Wire));
+        var build = await app.Builds.StartAsync(new StartBuildOptions(w.Clone, Destination: DistributionText.Destination));
         app.Distributions.Remember(build.JobId, Distribution.TestFlight);
         var done = await FinishAsync(app, build.JobId);
 
