@@ -6,7 +6,7 @@ namespace Velroria.AppStoreConnect;
 
 public sealed class AppStoreConnectClient : IDisposable
 {
-    private const string BaseUrl = "https://api.appstoreconnect.apple.com";
+    private const string DefaultBaseUrl = "https://api.appstoreconnect.apple.com";
     private const int MaxAttempts = 4;
 
     private readonly string _baseUrl;
@@ -14,7 +14,7 @@ public sealed class AppStoreConnectClient : IDisposable
     private readonly bool _ownsHttpClient;
     private readonly AppStoreConnectTokenProvider _tokenProvider;
 
-    public AppStoreConnectClient(ICredentialStore credentialStore, HttpClient? httpClient = null, string baseUrl = BaseUrl)
+    public AppStoreConnectClient(ICredentialStore credentialStore, HttpClient? httpClient = null, string baseUrl = DefaultBaseUrl)
     {
         _baseUrl = baseUrl.TrimEnd('/');
         _tokenProvider = new AppStoreConnectTokenProvider(credentialStore);
