@@ -21,7 +21,7 @@ public sealed partial class ProjectPage : Page
         // builds doesn't claim there are none.
         var loading = _skelAnalytics = !_analyticsLoaded && !_analyticsFailed;
         var builds = loading ? (IEnumerable<BuildDto>)[] : ProjectBuilds();
-        var stats = BuildAnalytics.Compute(builds, DateTimeOffset.UtcNow, _analyticsDays)!;
+        var stats = BuildAnalytics.Compute(builds, DateTimeOffset.UtcNow, _analyticsDays);
 
         _rangeBox = new ComboBox { MinWidth = 180 };
         foreach (var days in BuildAnalytics.Ranges)
@@ -57,7 +57,7 @@ public sealed partial class ProjectPage : Page
 
         // A project with no builds in the chosen range is a real answer (nothing here yet, or
         // nothing in the last 24 hours) with an immediate next step: run a build.
-        if (!loading && !stats!.HasBuilds)
+        if (!loading && !stats.HasBuilds)
         {
             AnalyticsHost.Children.Add(Card(new StackPanel
             {
@@ -81,7 +81,7 @@ public sealed partial class ProjectPage : Page
             return;
         }
 
-        var subtitleChange = AnalyticsText.Change(stats!.AverageMinutesChange, _analyticsDays);
+        var subtitleChange = AnalyticsText.Change(stats.AverageMinutesChange, _analyticsDays);
         var kpis = new[]
         {
             ("KpiBuilds", "\uE9D9", "Builds", stats.Total.ToString(),
@@ -122,12 +122,12 @@ public sealed partial class ProjectPage : Page
         var minutes = loading
             ? SkeletonChart("Build Minutes per Day")
             : ChartCard("Build Minutes per Day", "ChartMinutes",
-                stats!.PerDay.Select(d => (double)d.Minutes).ToList(),
-                stats!.PerDay.Select(d => (d.Day, $"{d.Day:ddd d MMM}: {AnalyticsText.Minutes(d.Minutes)} over {d.Total} build{(d.Total == 1 ? "" : "s")}")).ToList(),
+                stats.PerDay.Select(d => (double)d.Minutes).ToList(),
+                stats.PerDay.Select(d => (d.Day, $"{d.Day:ddd d MMM}: {AnalyticsText.Minutes(d.Minutes)} over {d.Total} build{(d.Total == 1 ? "" : "s")}")).ToList(),
                 Themed("AccentFillColorDefaultBrush"));
         var outcomes = loading
             ? SkeletonChart("Builds per Day", legend: true)
-            : OutcomeChartCard(stats!);
+            : OutcomeChartCard(stats);
         Grid.SetColumn(outcomes, 1);
         duration.Children.Add(minutes);
         duration.Children.Add(outcomes);
@@ -150,7 +150,7 @@ public sealed partial class ProjectPage : Page
             AnalyticsHost.Children.Add(bottom);
             return;
         }
-        var byStage = ListCard("Failures by Stage", "FailuresByStage", stats!.FailureStages.Count == 0
+        var byStage = ListCard("Failures by Stage", "FailuresByStage", stats.FailureStages.Count == 0
             ? [Line("No failures in this range.", "")]
             : stats.FailureStages.Select(f => Line(AnalyticsText.Stage(f.Stage), f.Count.ToString(),
                 (double)f.Count / stats.FailureStages.Max(x => x.Count))).ToList());

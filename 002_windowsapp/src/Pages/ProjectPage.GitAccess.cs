@@ -19,7 +19,7 @@ public sealed partial class ProjectPage : Page
         var token = new PasswordBox { Header = "Access Token", PlaceholderText = "github_pat_..." };
         AutomationProperties.SetAutomationId(token, "GitTokenBox");
 
-        var id = new HyperlinkButton { Content = "Open GitHub Token Settings", NavigateUri = new Uri("https://github.com/settings/personal-access-tokens/new"), Padding = new Thickness(0) };
+        var settingsLink = new HyperlinkButton { Content = "Open GitHub Token Settings", NavigateUri = new Uri("https://github.com/settings/personal-access-tokens/new"), Padding = new Thickness(0) };
 
         var dialog = new ContentDialog
         {
@@ -37,7 +37,7 @@ public sealed partial class ProjectPage : Page
             p.Children.Add(Prose("1.  On GitHub, open Settings, Developer settings, Personal access tokens, Fine-grained tokens, then Generate new token."));
             p.Children.Add(Prose("2.  Under Repository access, select Only select repositories and choose this repository. Under Permissions, set Contents to Read-only."));
             p.Children.Add(Prose("3.  Generate the token, copy it, and paste it below."));
-            p.Children.Add(id);
+            p.Children.Add(settingsLink);
             p.Children.Add(token);
             p.Children.Add(Prose("The token is stored encrypted on the Velroria server. It is provided to a build Mac only while it builds your project, and it can only read code. You can remove it here at any time.", soft: true));
         });

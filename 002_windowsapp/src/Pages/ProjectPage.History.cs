@@ -38,15 +38,15 @@ public sealed partial class ProjectPage : Page
             b.Ring.IsActive = stage == AccountStage.AwaitingApproval;
         }
 
-        var gated = ready || !_snapLoaded;
-        BuildPanel.Visibility = AppHost.Show(gated);
-        ArchivePanel.Visibility = AppHost.Show(gated);
-        SubmissionPanel.Visibility = AnalyticsPanel.Visibility = AppHost.Show(gated);
+        var showPanels = ready || !_snapLoaded;
+        BuildPanel.Visibility = AppHost.Show(showPanels);
+        ArchivePanel.Visibility = AppHost.Show(showPanels);
+        SubmissionPanel.Visibility = AnalyticsPanel.Visibility = AppHost.Show(showPanels);
 
         var allowed = _git == null || GitAccessCard.From(_git, _gitWaiting).BuildAllowed;
         foreach (var t in BothTabs)
         {
-            t.Run.IsEnabled = ready && s!.CanBuild && !t.Building && allowed;
+            t.Run.IsEnabled = ready && s.CanBuild && !t.Building && allowed;
             t.Cancel.IsEnabled = ready && ActiveBuildId(t) is { } b && !_cancelling.Contains(b);
             t.Xcode.IsEnabled = !t.Building;
             UpdateMeter(t);
@@ -74,7 +74,7 @@ public sealed partial class ProjectPage : Page
 
     private static Brush Secondary => AppHost.ThemedBrush("TextFillColorSecondaryBrush");
 
-    private void RenderHistory(Tab t, bool open)
+    private void RenderHistory(Tab t, bool ready)
     {
         if (!_snapLoaded)
         {
@@ -89,7 +89,7 @@ public sealed partial class ProjectPage : Page
             return;
         }
         var cleared = t.ClearedAt(_project!);
-        var rows = _snap!.Builds.Where(b => b.Destination == t.Destination
+        var rows = _snap.Builds.Where(b => b.Destination == t.Destination
             && ProjectService.SameRepo(b.RepoUrl, _project!.RemoteUrl) && b.VisibleAfter(cleared)).ToList();
         if (t.Live is { } live)
         {
@@ -107,7 +107,7 @@ public sealed partial class ProjectPage : Page
             + $":{r.CanCancel && !_cancelling.Contains(r.JobId)}:{_pushing.Contains(r.JobId)}:{_pushed.Contains(r.JobId)}"))
             + (t.Preparing ? "|prep" : "") + (t.NotStarted is { } p ? "|ns:" + p.Detail : "") + $"|dev{_connected.Count}";
 
-        t.NoBuilds.Visibility = AppHost.Show(open && rows.Count == 0 && !t.Preparing && t.NotStarted == null);
+        t.NoBuilds.Visibility = AppHost.Show(ready && rows.Count == 0 && !t.Preparing && t.NotStarted == null);
         t.ClearHistory.Visibility = AppHost.Show(rows.Any(r => !r.Active));
         t.List.Visibility = AppHost.Show(rows.Count > 0 || t.Preparing || t.NotStarted != null);
         if (signature == t.HistorySignature) return;
@@ -136,14 +136,12 @@ public sealed partial class ProjectPage : Page
         return p;
     }
 
-    private static Microsoft.UI.Xaml.Media.Brush Res(string key) => AppHost.ThemedBrush(key);
-
     private UIElement HistoryLine(Tab t, BuildRow r)
     {
-        var (color, glyph) = r.Succeeded ? (Res("SystemFillColorSuccessBrush"), "\uE73E")
-            : r.Failed ? (Res("SystemFillColorCriticalBrush"), "\uEA39")
+        var (color, glyph) = r.Succeeded ? (Themed("SystemFillColorSuccessBrush"), "\uE73E")
+            : r.Failed ? (Themed("SystemFillColorCriticalBrush"), "\uEA39")
             : r.Cancelled ? (Secondary, "\uE711")
-            : (Res("AccentFillColorDefaultBrush"), "");
+            : (Themed("AccentFillColorDefaultBrush"), "");
 
         FrameworkElement icon = r.Active
             ? new ProgressRing { Width = BodyLine, Height = BodyLine, IsActive = true }
@@ -285,7 +283,7 @@ public sealed partial class ProjectPage : Page
         if (t.Preparing) return Guid.Empty;
         if (t.Live is { } live && !BuildService.IsTerminal(live.Status)) return live.JobId;
         if (_project == null) return null;
-        return _snap!.Builds.FirstOrDefault(b => b.Active && b.Destination == t.Destination
+        return _snap.Builds.FirstOrDefault(b => b.Active && b.Destination == t.Destination
             && ProjectService.SameRepo(b.RepoUrl, _project!.RemoteUrl))?.JobId;
     }
 

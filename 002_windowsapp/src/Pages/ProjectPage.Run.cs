@@ -4,10 +4,7 @@ using Velroria.Contracts;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Navigation;
-using IoPath = System.IO.Path;
-using SysStyle = Microsoft.UI.Xaml.Style;
 using Thickness = Microsoft.UI.Xaml.Thickness;
-using WinColor = global::Windows.UI.Color;
 
 namespace Velroria;
 
@@ -231,14 +228,14 @@ public sealed partial class ProjectPage : Page
             };
             t.GitIcon.Foreground = card.Tone switch
             {
-                CardTone.Good => Res("SystemFillColorSuccessBrush"),
-                CardTone.Attention => Res("SystemFillColorCautionBrush"),
+                CardTone.Good => Themed("SystemFillColorSuccessBrush"),
+                CardTone.Attention => Themed("SystemFillColorCautionBrush"),
                 _ => Secondary
             };
 
             t.GitConnect.Visibility = AppHost.Show(card.ShowConnect);
             // Accent is the recommended default handling; reachable means nothing left to do.
-            t.GitConnect.Style = (SysStyle)Application.Current.Resources[
+            t.GitConnect.Style = (Style)Application.Current.Resources[
                 card.BuildAllowed ? "DefaultButtonStyle" : "AccentButtonStyle"];
 
             t.GitCheck.Visibility = AppHost.Show(card.ShowCheck);
@@ -269,10 +266,10 @@ public sealed partial class ProjectPage : Page
     private static void LayoutToolbar(Tab t)
     {
         var toolbar = t.Toolbar;
-        bool wide = toolbar.ActualWidth > 0 && toolbar.ActualWidth < ToolbarNarrowWidth;
-        bool hasXcode = wide && t.Xcode.Visibility == Visibility.Visible;
+        bool narrow = toolbar.ActualWidth > 0 && toolbar.ActualWidth < ToolbarNarrowWidth;
+        bool xcodeBelow = narrow && t.Xcode.Visibility == Visibility.Visible;
         toolbar.ColumnDefinitions.Clear();
-        if (wide)
+        if (narrow)
         {
             // 2 columns: the boxes share one row, and the buttons step down beneath.
             toolbar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -286,25 +283,25 @@ public sealed partial class ProjectPage : Page
             toolbar.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             toolbar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         }
-        toolbar.RowDefinitions[1].Height = hasXcode
+        toolbar.RowDefinitions[1].Height = xcodeBelow
             ? GridLength.Auto : new GridLength(0);
 
         // Run and Cancel fill their columns in 2 columns; in 3 they keep a fixed width.
-        t.Run.Width = wide ? double.NaN : 104;
-        t.Run.HorizontalAlignment = wide ? HorizontalAlignment.Stretch : HorizontalAlignment.Left;
+        t.Run.Width = narrow ? double.NaN : 104;
+        t.Run.HorizontalAlignment = narrow ? HorizontalAlignment.Stretch : HorizontalAlignment.Left;
         Grid.SetColumn(t.Run, 0);
         Grid.SetColumnSpan(t.Run, 1);
-        t.Cancel.Width = wide ? double.NaN : 104;
-        t.Cancel.HorizontalAlignment = wide ? HorizontalAlignment.Stretch : HorizontalAlignment.Left;
+        t.Cancel.Width = narrow ? double.NaN : 104;
+        t.Cancel.HorizontalAlignment = narrow ? HorizontalAlignment.Stretch : HorizontalAlignment.Left;
         Grid.SetColumn(t.Cancel, 1);
         Grid.SetColumnSpan(t.Cancel, 1);
 
         // Its own column in 3 columns; beneath, across both, in 2.
-        Grid.SetRow(t.Xcode, wide ? 1 : 0);
-        Grid.SetColumn(t.Xcode, wide ? 0 : 2);
-        Grid.SetColumnSpan(t.Xcode, wide ? 2 : 1);
-        t.Xcode.HorizontalAlignment = wide ? HorizontalAlignment.Stretch : HorizontalAlignment.Right;
-        t.Xcode.MaxWidth = wide ? double.PositiveInfinity : 220;
+        Grid.SetRow(t.Xcode, narrow ? 1 : 0);
+        Grid.SetColumn(t.Xcode, narrow ? 0 : 2);
+        Grid.SetColumnSpan(t.Xcode, narrow ? 2 : 1);
+        t.Xcode.HorizontalAlignment = narrow ? HorizontalAlignment.Stretch : HorizontalAlignment.Right;
+        t.Xcode.MaxWidth = narrow ? double.PositiveInfinity : 220;
     }
 
     /// <summary>

@@ -12,7 +12,7 @@ namespace Velroria;
 
 public sealed partial class ProjectPage : Page
 {
-    (string Glyph, Brush Tone) ToneIcon(StatusTone tone) => tone switch
+    (string Glyph, Brush Brush) ToneIcon(StatusTone tone) => tone switch
     {
         StatusTone.Good => ("\uE73E", Themed("SystemFillColorSuccessBrush")),
         StatusTone.Bad => ("\uEA39", Themed("SystemFillColorCriticalBrush")),
@@ -24,11 +24,11 @@ public sealed partial class ProjectPage : Page
     Border StatusCard(AscOverviewDto o)
     {
         var line = SubmissionModel.Current(o.Versions, o.Submissions);
-        var (glyph, tone) = ToneIcon(line.Tone);
+        var (glyph, brush) = ToneIcon(line.Tone);
         var latest = o.Submissions.FirstOrDefault();
 
         var title = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
-        title.Children.Add(new FontIcon { Glyph = glyph, FontSize = 22, Foreground = tone });
+        title.Children.Add(new FontIcon { Glyph = glyph, FontSize = 22, Foreground = brush });
         title.Children.Add(Id(new TextBlock
         {
             Text = line.Title,
@@ -56,7 +56,7 @@ public sealed partial class ProjectPage : Page
         return Card(card, "ReviewStatusCard");
     }
 
-    Border HistoryCard(AscOverviewDto o)
+    Border ReviewHistoryCard(AscOverviewDto o)
     {
         var card = new StackPanel { Spacing = 8 };
         card.Children.Add(new TextBlock
@@ -81,12 +81,12 @@ public sealed partial class ProjectPage : Page
             var shown = v != null
                 && SubmissionModel.Tone(v.State) is StatusTone.Good or StatusTone.Bad
                 ? v.State : s.State;
-            var (glyph, tone) = ToneIcon(SubmissionModel.Tone(shown));
+            var (glyph, brush) = ToneIcon(SubmissionModel.Tone(shown));
 
             var row = new Grid { ColumnSpacing = 10, Padding = new Thickness(10, 8, 10, 8), Background = Themed("ControlFillColorDefaultBrush"), CornerRadius = new CornerRadius(4) };
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(22) });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            var icon = new FontIcon { Glyph = glyph, FontSize = 16, Foreground = tone, VerticalAlignment = VerticalAlignment.Center };
+            var icon = new FontIcon { Glyph = glyph, FontSize = 16, Foreground = brush, VerticalAlignment = VerticalAlignment.Center };
             var text = new StackPanel();
             text.Children.Add(new TextBlock
             {
@@ -117,9 +117,9 @@ public sealed partial class ProjectPage : Page
             });
             foreach (var v in unsubmitted)
             {
-                var (glyph, tone) = ToneIcon(SubmissionModel.Tone(v.State));
+                var (glyph, brush) = ToneIcon(SubmissionModel.Tone(v.State));
                 var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Padding = new Thickness(10, 4, 10, 4) };
-                row.Children.Add(new FontIcon { Glyph = glyph, FontSize = 14, Foreground = tone });
+                row.Children.Add(new FontIcon { Glyph = glyph, FontSize = 14, Foreground = brush });
                 row.Children.Add(new TextBlock { Text = $"Version {v.VersionString}  ·  {SubmissionModel.StateName(v.State)}" });
                 card.Children.Add(Id(row, "VersionItem"));
             }
@@ -157,7 +157,7 @@ public sealed partial class ProjectPage : Page
             });
 
         foreach (var b in o.Builds)
-            card.Children.Add(BuildItem(o, b));
+            card.Children.Add(TestFlightBuildItem(o, b));
         return Card(card, "TestFlightCard");
     }
 
@@ -282,12 +282,12 @@ public sealed partial class ProjectPage : Page
         var grid = new Grid { ColumnSpacing = 16 };
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) });
-        var left2 = new StackPanel { Spacing = 16, VerticalAlignment = VerticalAlignment.Top };
-        left2.Children.Add(StatusCard(o));
-        left2.Children.Add(HistoryCard(o));
+        var statusColumn = new StackPanel { Spacing = 16, VerticalAlignment = VerticalAlignment.Top };
+        statusColumn.Children.Add(StatusCard(o));
+        statusColumn.Children.Add(ReviewHistoryCard(o));
         var right = TestFlightCard(o);
         Grid.SetColumn(right, 1);
-        grid.Children.Add(left2);
+        grid.Children.Add(statusColumn);
         grid.Children.Add(right);
         SubmissionHost.Children.Add(grid);
     }

@@ -92,13 +92,13 @@ public sealed partial class ProjectPage : Page
             };
         }
     }
-    internal static TextBlock im(string s, bool secondary = false) => new()
+    internal static TextBlock WrappingText(string s, bool secondary = false) => new()
     {
         Text = s, TextWrapping = TextWrapping.Wrap,
         Foreground = secondary ? Secondary : AppHost.ThemedBrush("TextFillColorPrimaryBrush"),
     };
     /// <summary>A wrapping paragraph for a dialog; <paramref name="soft"/> greys it as a footnote.</summary>
-    private static TextBlock Prose(string text, bool soft = false) => im(text, soft);
+    private static TextBlock Prose(string text, bool soft = false) => WrappingText(text, soft);
 
     async Task Checkout()
     {

@@ -13,7 +13,7 @@ namespace Velroria;
 public sealed partial class ProjectPage : Page
 {
     /// <summary>Composes one TestFlight build row.</summary>
-    private UIElement BuildItem(AscOverviewDto o, AscBuildDto b)
+    private UIElement TestFlightBuildItem(AscOverviewDto o, AscBuildDto b)
     {
         var line = SubmissionModel.BuildStatus(b);
         var (glyph, brush) = ToneIcon(line.Tone);
