@@ -66,7 +66,7 @@ internal static class AccountDialogs
             }
             catch (HttpRequestException)
             {
-                ShowError("Could not reach Velroria. Check your internet connection and try again.");
+                ShowError(AppHost.UnreachableMessage);
                 a.Cancel = true;
             }
             finally
@@ -218,7 +218,7 @@ internal static class AccountDialogs
             }
             catch (HttpRequestException)
             {
-                ShowError("Could not reach Velroria. Check your internet connection and try again.");
+                ShowError(AppHost.UnreachableMessage);
                 a.Cancel = true;
             }
             finally
@@ -244,7 +244,7 @@ internal static class AccountDialogs
             }
             catch (HttpRequestException)
             {
-                ShowError("Could not reach Velroria. Check your internet connection and try again.");
+                ShowError(AppHost.UnreachableMessage);
             }
             finally
             {

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Velroria.Client;
+using Velroria.Contracts;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
@@ -31,7 +32,7 @@ internal static class AppHost
     /// The one user-facing sentence for "we could not reach Velroria", so the sign-in dialog and
     /// the account menu word it identically.
     /// </summary>
-    private const string UnreachableMessage =
+    internal const string UnreachableMessage =
         "Could not reach Velroria. Check your internet connection and try again.";
 
     /// <summary>
@@ -337,7 +338,7 @@ internal static class AppHost
         var code = new TextBox { Header = "Six-Digit Code", PlaceholderText = "123456", MaxLength = 6 };
         var forgot = new HyperlinkButton { Content = "Forgot password?", Padding = new Thickness(0) };
         var haveCode = new HyperlinkButton { Content = "I already have a code", Padding = new Thickness(0) };
-        var other = new HyperlinkButton { Content = "Use a different email", Padding = new Thickness(0) };
+        var differentEmail = new HyperlinkButton { Content = "Use a different email", Padding = new Thickness(0) };
         var hint = new TextBlock
         {
             TextWrapping = TextWrapping.Wrap,
@@ -370,7 +371,7 @@ internal static class AppHost
         SetAutomationId(accept, "AcceptTermsBox");
         SetAutomationId(forgot, "ForgotPasswordLink");
         SetAutomationId(haveCode, "HaveCodeLink");
-        SetAutomationId(other, "DifferentEmailLink");
+        SetAutomationId(differentEmail, "DifferentEmailLink");
         SetAutomationId(intro, "DialogIntro");
         SetAutomationId(note, "DialogNote");
         SetAutomationId(error, "DialogError");
@@ -384,7 +385,7 @@ internal static class AppHost
             {
                 Spacing = 12,
                 MinWidth = 400,
-                Children = { error, note, intro, email, name, code, password, confirm, hint, accept, forgot, haveCode, other },
+                Children = { error, note, intro, email, name, code, password, confirm, hint, accept, forgot, haveCode, differentEmail },
             },
         };
         SetAutomationId(dialog, "SignInDialog");
@@ -432,7 +433,7 @@ internal static class AppHost
             accept.Visibility = Show(mode == SignInMode.Create);
             forgot.Visibility = Show(mode == SignInMode.SignIn);
             haveCode.Visibility = Show(mode is SignInMode.SignIn or SignInMode.Create or SignInMode.ForgotEmail);
-            other.Visibility = Show(mode is SignInMode.Confirm or SignInMode.ForgotReset);
+            differentEmail.Visibility = Show(mode is SignInMode.Confirm or SignInMode.ForgotReset);
 
             if (mode is SignInMode.Confirm or SignInMode.ForgotReset)
             {
@@ -453,7 +454,7 @@ internal static class AppHost
             mode = mode == SignInMode.ForgotEmail ? SignInMode.ForgotReset : SignInMode.Confirm;
             Configure();
         };
-        other.Click += (_, _) =>
+        differentEmail.Click += (_, _) =>
         {
             note.IsOpen = false;
             mode = SignInMode.SignIn;
@@ -514,7 +515,7 @@ internal static class AppHost
                             signedIn = await TrySignInAsync(app, login.ApiToken, error, a);
                             if (signedIn) pendingStore.Clear();
                         }
-                        catch (VelroriaApiException ex) when (ex.Code == "email_unverified")
+                        catch (VelroriaApiException ex) when (ex.Code == ErrorCodes.EmailUnverified)
                         {
                             // The address was never confirmed: go straight to entering the code.
                             pendingStore.Remember("confirm", email.Text.Trim(), DateTimeOffset.Now);

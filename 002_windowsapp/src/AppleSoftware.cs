@@ -16,7 +16,7 @@ internal static class AppleSoftware
     public const string StoreWebUrl = "https://apps.microsoft.com/detail/9np83lwlpz9k";
 
     private static bool? _cached;
-    private static DateTimeOffset _at;
+    private static DateTimeOffset _cachedAt;
 
     /// <summary>
     /// Opens the first address that the Microsoft Store will take, in order.
@@ -50,13 +50,13 @@ internal static class AppleSoftware
     /// </summary>
     public static bool? IsInstalled()
     {
-        if (DateTimeOffset.UtcNow - _at < TimeSpan.FromSeconds(30) && _at != default)
+        if (DateTimeOffset.UtcNow - _cachedAt < TimeSpan.FromSeconds(30) && _cachedAt != default)
         {
             return _cached;
         }
 
         _cached = Look();
-        _at = DateTimeOffset.UtcNow;
+        _cachedAt = DateTimeOffset.UtcNow;
         return _cached;
     }
 
@@ -64,7 +64,7 @@ internal static class AppleSoftware
     /// Throws away the remembered answer so that the next question is asked
     /// of Windows again. Installing Apple Devices changes the answer.
     /// </summary>
-    public static void Forget() => _at = default;
+    public static void Forget() => _cachedAt = default;
 
     private static bool? Look()
     {

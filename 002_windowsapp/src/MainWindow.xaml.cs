@@ -159,8 +159,7 @@ public sealed partial class MainWindow : Window
 
     private async Task RefreshAsync()
     {
-        DashboardSnapshot snap = await _model.LoadAsync();
-        _snap = snap;
+        _snap = await _model.LoadAsync();
         RenderAccount();
     }
 

@@ -14,7 +14,7 @@ internal static class SettingsUi
     /// <summary>Themed brush by resource key, so settings regions follow the app palette.</summary>
     public static Brush Res(string key) => AppHost.ThemedBrush(key);
 
-    private static Style TextStyle(string key) => (Style)Application.Current.Resources[key];
+    private static Style StyleOf(string key) => (Style)Application.Current.Resources[key];
 
     /// <summary>AutomationId makes each control addressable from the UIA tree.</summary>
     public static void Id(DependencyObject o, string id) => o.SetValue(AutomationProperties.AutomationIdProperty, id);
@@ -28,7 +28,7 @@ internal static class SettingsUi
         {
             Text = text,
             Margin = new Thickness(4, 16, 0, 2),
-            Style = TextStyle("BodyStrongTextBlockStyle"),
+            Style = StyleOf("BodyStrongTextBlockStyle"),
             Foreground = Res("TextFillColorSecondaryBrush"),
         };
         if (id != null) Id(t, id);
@@ -42,7 +42,7 @@ internal static class SettingsUi
         {
             Text = text,
             TextWrapping = TextWrapping.Wrap,
-            Style = TextStyle("CaptionTextBlockStyle"),
+            Style = StyleOf("CaptionTextBlockStyle"),
             Foreground = Res("TextFillColorSecondaryBrush"),
             Margin = new Thickness(4, 2, 4, 0),
         };
@@ -119,16 +119,16 @@ internal static class SettingsUi
         });
 
         var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Spacing = 2 };
-        var title_t = new TextBlock { Text = title, TextWrapping = TextWrapping.Wrap };
-        if (id != null) Id(title_t, id);
-        text.Children.Add(title_t);
+        var titleText = new TextBlock { Text = title, TextWrapping = TextWrapping.Wrap };
+        if (id != null) Id(titleText, id);
+        text.Children.Add(titleText);
         if (!string.IsNullOrEmpty(subtitle))
         {
             text.Children.Add(new TextBlock
             {
                 Text = subtitle,
                 TextWrapping = TextWrapping.Wrap,
-                Style = TextStyle("CaptionTextBlockStyle"),
+                Style = StyleOf("CaptionTextBlockStyle"),
                 Foreground = Res("TextFillColorSecondaryBrush"),
             });
         }
@@ -192,7 +192,7 @@ internal static class SettingsUi
             Content = content,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        if (accent) button.Style = TextStyle("AccentButtonStyle");
+        if (accent) button.Style = StyleOf("AccentButtonStyle");
         Id(button, id);
         button.SetValue(AutomationProperties.NameProperty, text);
         button.Click += (_, _) => onClick();
@@ -234,7 +234,7 @@ internal static class SettingsUi
         }
 
         var labels = new StackPanel { Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
-        var t = new TextBlock { Text = title, Style = TextStyle("TitleTextBlockStyle") };
+        var t = new TextBlock { Text = title, Style = StyleOf("TitleTextBlockStyle") };
         Id(t, titleId);
         labels.Children.Add(t);
         if (!string.IsNullOrEmpty(subtitle))
@@ -281,12 +281,12 @@ internal static class SettingsUi
     public static Border UsageMeter(Client.AccountOverview o)
     {
         var header = new Grid();
-        header.Children.Add(new TextBlock { Text = "Current Session", Style = TextStyle("BodyStrongTextBlockStyle") });
+        header.Children.Add(new TextBlock { Text = "Current Session", Style = StyleOf("BodyStrongTextBlockStyle") });
         var usage = new TextBlock
         {
             Text = o.UsageText,
             HorizontalAlignment = HorizontalAlignment.Right,
-            Style = TextStyle("CaptionTextBlockStyle"),
+            Style = StyleOf("CaptionTextBlockStyle"),
             Foreground = Res("TextFillColorSecondaryBrush"),
         };
         Id(usage, "UsagePercentText");
@@ -308,7 +308,7 @@ internal static class SettingsUi
         {
             Text = o.UsageCaption,
             TextWrapping = TextWrapping.Wrap,
-            Style = TextStyle("CaptionTextBlockStyle"),
+            Style = StyleOf("CaptionTextBlockStyle"),
             Foreground = Res("TextFillColorSecondaryBrush"),
         };
         Id(caption, "UsageCaption");

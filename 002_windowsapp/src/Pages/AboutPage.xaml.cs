@@ -10,7 +10,7 @@ public sealed partial class AboutPage : Page
     public AboutPage()
     {
         InitializeComponent();
-        AppHost.MakeSelectableOnLoad(this);   // #60 — allow select + copy
+        AppHost.MakeSelectableOnLoad(this);   // allow select + copy
         Render();
     }
 
@@ -41,11 +41,11 @@ public sealed partial class AboutPage : Page
         Body.Children.Add(SettingsUi.Header("About Velroria", null,
             () => AppHost.GoBack(Frame), "AboutTitle"));
 
-        var body = new StackPanel { Spacing = 6, Padding = new Thickness(24), HorizontalAlignment = HorizontalAlignment.Stretch };
+        var card = new StackPanel { Spacing = 6, Padding = new Thickness(24), HorizontalAlignment = HorizontalAlignment.Stretch };
         string iconPath = System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "AppIcon.png");
         if (System.IO.File.Exists(iconPath))
         {
-            body.Children.Add(new Microsoft.UI.Xaml.Controls.Image
+            card.Children.Add(new Microsoft.UI.Xaml.Controls.Image
             {
                 Width = 72, Height = 72, HorizontalAlignment = HorizontalAlignment.Center,
                 Source = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri(iconPath)) { DecodePixelWidth = 144 },
@@ -58,9 +58,9 @@ public sealed partial class AboutPage : Page
             Foreground = SettingsUi.Res("BrandBrush"), HorizontalAlignment = HorizontalAlignment.Center,
         };
         SettingsUi.Id(name, "AboutName");
-        body.Children.Add(name);
+        card.Children.Add(name);
 
-        body.Children.Add(new TextBlock
+        card.Children.Add(new TextBlock
         {
             Text = "Build iOS apps from Windows.",
             Foreground = SettingsUi.Res("TextFillColorSecondaryBrush"),
@@ -75,11 +75,11 @@ public sealed partial class AboutPage : Page
             HorizontalAlignment = HorizontalAlignment.Center,
         };
         SettingsUi.Id(version, "AboutVersion");
-        body.Children.Add(version);
+        card.Children.Add(version);
 
         Body.Children.Add(new Border
         {
-            Child = body, CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1),
+            Child = card, CornerRadius = new CornerRadius(8), BorderThickness = new Thickness(1),
             BorderBrush = SettingsUi.Res("CardStrokeColorDefaultBrush"),
             Background = SettingsUi.Res("CardBackgroundFillColorDefaultBrush"),
         });

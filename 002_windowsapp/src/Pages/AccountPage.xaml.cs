@@ -82,7 +82,7 @@ public sealed partial class AccountPage : Page
         Render();
     }
 
-    private async void Do(Func<Task> action)
+    private async void Guard(Func<Task> action)
     {
         if (_busy) return;
         _busy = true;
@@ -98,7 +98,7 @@ public sealed partial class AccountPage : Page
         }
         catch (HttpRequestException)
         {
-            _error.Message = "Could not reach Velroria. Check your internet connection and try again.";
+            _error.Message = AppHost.UnreachableMessage;
             _error.IsOpen = true;
         }
         finally
@@ -126,7 +126,7 @@ public sealed partial class AccountPage : Page
                 SettingsUi.Row("\uE77B", "You are signed out",
                     "Sign in or create an account to use remote builds.",
                     SettingsUi.ActionButton("Sign In / Create Account",
-                        () => Do(() => AppHost.RunAccountActionAsync(AccountStage.SignedOut, XamlRoot, Frame)),
+                        () => Guard(() => AppHost.RunAccountActionAsync(AccountStage.SignedOut, XamlRoot, Frame)),
                         id: "AccountSignIn", true))));
             return;
         }
@@ -134,7 +134,7 @@ public sealed partial class AccountPage : Page
         {
             Body.Children.Add(SettingsUi.Card(
                 SettingsUi.Row("\uE774", "Cannot reach Velroria", "Check your internet connection.",
-                    SettingsUi.ActionButton("Try Again", () => Do(Reload), id: "AccountTryAgain", true))));
+                    SettingsUi.ActionButton("Try Again", () => Guard(Reload), id: "AccountTryAgain", true))));
             return;
         }
 
@@ -159,7 +159,7 @@ public sealed partial class AccountPage : Page
         Body.Children.Add(SettingsUi.Section("Security", "SecuritySection"));
         Body.Children.Add(SettingsUi.Card(SettingsUi.Row("\uE72E", "Password",
             "We email a six-digit code to confirm it is you.",
-            SettingsUi.ActionButton("Change Password", () => Do(async () =>
+            SettingsUi.ActionButton("Change Password", () => Guard(async () =>
             {
                 if (await AccountDialogs.ShowChangePasswordAsync(XamlRoot, overview.Email))
                 {
@@ -169,7 +169,7 @@ public sealed partial class AccountPage : Page
             }), id: "ChangePassword"))));
         Body.Children.Add(SettingsUi.Card(SettingsUi.Row("\uE74D", "Delete Account",
             "Permanently deletes your account, stored key and build logs.",
-            SettingsUi.ActionButton("Delete Account", () => Do(async () =>
+            SettingsUi.ActionButton("Delete Account", () => Guard(async () =>
             {
                 if (!await AccountDialogs.ShowDeleteAccountAsync(XamlRoot))
                 {
@@ -258,7 +258,7 @@ public sealed partial class AccountPage : Page
         var balanceRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
         balanceRow.Children.Add(SettingsUi.Value(o.CreditBalance, "CreditBalance"));
         balanceRow.Children.Add(SettingsUi.ActionButton("Refresh",
-            () => Do(Reload), id: "RefreshCredits", glyph: "\uE72C"));
+            () => Guard(Reload), id: "RefreshCredits", glyph: "\uE72C"));
 
         var rows = new System.Collections.Generic.List<UIElement>
         {
@@ -270,7 +270,7 @@ public sealed partial class AccountPage : Page
         }
         rows.AddRange(o.Credits.Select(pack => SettingsUi.Row(
             "\uE710", pack.Label, pack.Minutes.Length > 0 ? pack.Minutes : null,
-            SettingsUi.ActionButton("Buy", () => Do(() => BuyAsync(pack)),
+            SettingsUi.ActionButton("Buy", () => Guard(() => BuyAsync(pack)),
                 id: "BuyCredits_" + pack.PackId),
             id: "Pack_" + pack.PackId)));
 
@@ -356,11 +356,11 @@ public sealed partial class AccountPage : Page
         if (o.ActionText is { } action)
         {
             buttons.Children.Add(SettingsUi.ActionButton(action,
-                () => Do(() => AppHost.RunAccountActionAsync(o.Stage, XamlRoot, Frame)), id: "AccountAction", true));
+                () => Guard(() => AppHost.RunAccountActionAsync(o.Stage, XamlRoot, Frame)), id: "AccountAction", true));
         }
         else if (o.ShowCheckStatus)
         {
-            buttons.Children.Add(SettingsUi.ActionButton("Check Status", () => Do(Reload),
+            buttons.Children.Add(SettingsUi.ActionButton("Check Status", () => Guard(Reload),
                 id: "CheckStatus", glyph: "\uE72C"));
         }
         Grid.SetColumn(buttons, 2);

@@ -47,7 +47,7 @@ public sealed partial class ApiKeyPage : Page
     private void Render()
     {
         int n = SetupFlow.PageNumber(_step);
-        StepLabel.Text = $"Step {n} of {4}  ·  {SetupFlow.Label(_step)}";
+        StepLabel.Text = $"Step {n} of 4  ·  {SetupFlow.Label(_step)}";
         StepProgress.Value = n;
         StepTitle.Text = _step switch
         {

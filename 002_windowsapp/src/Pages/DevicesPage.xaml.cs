@@ -13,7 +13,7 @@ namespace Velroria;
 /// </summary>
 ///
 /// <remarks>
-/// The page asks <see cref="IBuildGateway.GetDeviceSnapshotAsync"/> and shows
+/// The page asks <see cref="BuildService.GetDeviceSnapshotAsync"/> and shows
 /// what it gets back, together with the iOS Devices registered with Apple.
 /// </remarks>
 public sealed partial class DevicesPage : Page
@@ -290,7 +290,7 @@ public sealed partial class DevicesPage : Page
     {
         await GuardAsync(async () =>
         {
-            Ring.IsActive = true;
+            RegisterRing.IsActive = true;
             try
             {
                 var registered = await _app.Builds.RegisterConnectedDeviceAsync();
@@ -299,7 +299,7 @@ public sealed partial class DevicesPage : Page
             }
             finally
             {
-                Ring.IsActive = false;
+                RegisterRing.IsActive = false;
             }
 
             Render();

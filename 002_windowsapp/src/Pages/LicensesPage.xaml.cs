@@ -110,7 +110,7 @@ public sealed partial class LicensesPage : Page
             CornerRadius = new Microsoft.UI.Xaml.CornerRadius(10),
             Padding = new Microsoft.UI.Xaml.Thickness(8, 2, 8, 3),
             VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment.Center,
-            Background = (Microsoft.UI.Xaml.Media.Brush)new Microsoft.UI.Xaml.Media.SolidColorBrush(
+            Background = new Microsoft.UI.Xaml.Media.SolidColorBrush(
                 Windows.UI.Color.FromArgb(0x26, 0xEB, 0x47, 0x55)),
             Child = new TextBlock
             {

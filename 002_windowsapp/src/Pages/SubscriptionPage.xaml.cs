@@ -71,13 +71,13 @@ public sealed partial class SubscriptionPage : Page
         Render();
     }
 
-    private async void Do(System.Func<Task> action)
+    private async void Guard(System.Func<Task> action)
     {
         if (_busy) return;
         _busy = true;
         try { _error.IsOpen = false; _message.IsOpen = false; await action(); }
         catch (VelroriaApiException ex) { _error.Message = ex.Message; _error.IsOpen = true; }
-        catch (HttpRequestException) { _error.Message = "Could not reach Velroria. Check your internet connection and try again."; _error.IsOpen = true; }
+        catch (HttpRequestException) { _error.Message = AppHost.UnreachableMessage; _error.IsOpen = true; }
         finally { _busy = false; }
     }
 
@@ -122,7 +122,7 @@ public sealed partial class SubscriptionPage : Page
     /// The key of the plan the account is on. Basic's key is "" — "not on any plan" rather
     /// than a key of its own.
     /// </summary>
-    private static string Current(AccountOverview o) =>
+    private static string CurrentPlanKey(AccountOverview o) =>
         o.CurrentPlanKey ?? "";
 
     private UIElement PlanTiles(AccountOverview o, IReadOnlyList<PlanOption> tiles)
@@ -132,7 +132,7 @@ public sealed partial class SubscriptionPage : Page
         // Remember the earlier choice while it still points at a plan in the list; otherwise
         // open on the plan the account is already on.
         var remembers = tiles.Any(p => p.Key == _planKey);
-        if (!remembers) _planKey = Current(o);
+        if (!remembers) _planKey = CurrentPlanKey(o);
 
         foreach (var plan in tiles)
         {
@@ -150,7 +150,7 @@ public sealed partial class SubscriptionPage : Page
 
             var nameRow = new StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 10 };
             nameRow.Children.Add(new TextBlock { Text = plan.Name, Style = (Microsoft.UI.Xaml.Style)Application.Current.Resources["SubtitleTextBlockStyle"] });
-            if (plan.Key == Current(o))
+            if (plan.Key == CurrentPlanKey(o))
             {
                 var current = new TextBlock { Text = "Current plan", VerticalAlignment = VerticalAlignment.Center,
                     Foreground = SettingsUi.Res("TextFillColorSecondaryBrush") };
@@ -209,7 +209,7 @@ public sealed partial class SubscriptionPage : Page
         // A plan that is not being paid for yet: offer to add the card rather than any plan change.
         if (o.HasPlan && !o.IsPaying)
         {
-            var addCard = SettingsUi.ActionButton("Add Payment Details", () => Do(AppHost.SubscribeNowAsync), "AddPaymentDetails");
+            var addCard = SettingsUi.ActionButton("Add Payment Details", () => Guard(AppHost.SubscribeNowAsync), "AddPaymentDetails");
             return SettingsUi.Card(SettingsUi.Row(
                 "\uE8D7",
                 $"Add a card to keep {o.PlanName}",
@@ -217,9 +217,9 @@ public sealed partial class SubscriptionPage : Page
                 addCard, "SubscriptionStatus"));
         }
 
-        var same = (chosen is null) || chosen.Key == Current(o);
+        var same = (chosen is null) || chosen.Key == CurrentPlanKey(o);
 
-        var action = SettingsUi.ActionButton("Confirm", () => Do(() => ConfirmAsync(chosen!)), "ChangePlanButton");
+        var action = SettingsUi.ActionButton("Confirm", () => Guard(() => ConfirmAsync(chosen!)), "ChangePlanButton");
         action.IsEnabled = !same;
 
         var panel = SettingsUi.Card(SettingsUi.Row(
@@ -245,9 +245,9 @@ public sealed partial class SubscriptionPage : Page
             Margin = new Thickness(0, 8, 0, 0),
         };
         billing.Children.Add(SettingsUi.ActionButton("Manage Payment Methods",
-            () => Do(ManagePaymentMethodsAsync), "ManagePaymentMethods", accent: false));
+            () => Guard(ManagePaymentMethodsAsync), "ManagePaymentMethods", accent: false));
         var cancel = SettingsUi.ActionButton("Cancel Subscription",
-            () => Do(CancelSubscriptionAsync), "CancelSubscriptionButton", accent: false);
+            () => Guard(CancelSubscriptionAsync), "CancelSubscriptionButton", accent: false);
         cancel.IsEnabled = o.IsPaying;
         billing.Children.Add(cancel);
 
