@@ -52,7 +52,7 @@ public sealed class VelroriaApiClient
         => SendAsync(HttpMethod.Post, "/api/v1/auth/resend-verification", new EmailRequest(email), ct);
 
     /// <summary>
-    /// 403 <c>email_not_verified</c> when the account exists but was never verified; the viewmodel
+    /// 403 <c>email_unverified</c> when the account exists but was never verified; the viewmodel
     /// uses that code to take the user to the code screen instead of an error.
     /// </summary>
     public Task<SignInResponse> LoginAsync(string email, string password,
@@ -67,14 +67,14 @@ public sealed class VelroriaApiClient
         => SendAsync(HttpMethod.Post, "/api/v1/auth/reset-password",
             new ResetPasswordRequest(email, code, newPassword), ct);
 
-    /// <summary>401 <c>invalid_password</c> when the password given is wrong; the account is left
+    /// <summary>401 <c>invalid_credentials</c> when the password given is wrong; the account is left
     /// untouched.</summary>
     public Task DeleteAccountAsync(string password, CancellationToken ct = default)
         => SendAsync(HttpMethod.Post, "/api/v1/me/delete-account", new DeleteAccountRequest(password), ct);
 
     /// <summary>
     /// Submits the Apple "Provider API key" (App Store Connect .p8).
-    /// 400 <c>api_key_invalid</c> when it fails the three live checks (JWT signature, key list, app
+    /// 400 <c>invalid_api_key</c> when it fails the three live checks (JWT signature, key list, app
     /// owned by the key's team); 502 <c>apple_unreachable</c> when Apple could not be reached, in
     /// which case nothing was saved.
     /// </summary>
