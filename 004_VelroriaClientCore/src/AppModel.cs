@@ -238,13 +238,16 @@ public sealed partial class ProjectService(ProjectStore store, GitSync git, IPro
     }
 
     internal static string? Canonical(string? u) =>
-        u is null ? null : (GitSync.ToHttpsUrl(u) ?? u).Trim().TrimEnd('/').Replace(".git", "", StringComparison.OrdinalIgnoreCase).ToLowerInvariant();
+        u is null ? null : GitSuffixRx().Replace((GitSync.ToHttpsUrl(u) ?? u).Trim().TrimEnd('/'), "").ToLowerInvariant();
 
     private static bool SamePath(string a, string b) =>
         string.Equals(Path.GetFullPath(a).TrimEnd('\\', '/'), Path.GetFullPath(b).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase);
 
     [GeneratedRegex(@"^[A-Za-z0-9._-]+@[A-Za-z0-9.-]+:[A-Za-z0-9._~/-]+$")]
     private static partial Regex ScpRx();
+
+    [GeneratedRegex(@"\.git$", RegexOptions.IgnoreCase)]
+    private static partial Regex GitSuffixRx();
 }
 
 /// <summary>

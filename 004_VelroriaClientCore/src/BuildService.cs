@@ -188,6 +188,8 @@ public sealed class BuildService
         {
             string why = attached.Count == 0
                 ? "No iOS Device found. Connect it with a USB cable, unlock it and select Trust."
+                : udid is not null
+                ? $"No iOS Device with UDID {udid} is connected. Connect it with a USB cable, unlock it and select Trust."
                 : "Several devices are connected (" + string.Join(", ", attached.Select(d => d.Name)) + "); say which UDID to use.";
             return new DeployOutcome(false, why, ipa, null);
         }

@@ -105,8 +105,13 @@ public sealed class NativeInstaller(UsbMuxClient usb, string lockdownDir)
         var pair = (NSDictionary)PropertyListParser.Parse(path);
 
         var lockdown = await ConnectAsync(udid, UsbMuxClient.LockdownPort, ct);
-        var reply = await Lockdown.RequestAsync(lockdown, Lockdown.Request("StartSession",
-            ("HostID", pair["HostID"].ToString()!), ("SystemBUID", pair["SystemBUID"].ToString()!)), ct);
+        NSDictionary reply;
+        try
+        {
+            reply = await Lockdown.RequestAsync(lockdown, Lockdown.Request("StartSession",
+                ("HostID", pair["HostID"].ToString()!), ("SystemBUID", pair["SystemBUID"].ToString()!)), ct);
+        }
+        catch { await lockdown.DisposeAsync(); throw; }
         if (reply.ObjectForKey("Error") is { } error)
         {
             await lockdown.DisposeAsync();
@@ -120,14 +125,18 @@ public sealed class NativeInstaller(UsbMuxClient usb, string lockdownDir)
         var client = X509CertificateLoader.LoadPkcs12(host.Export(X509ContentType.Pfx), null);
         var device = X509Certificate2.CreateFromPem(Pem(pair, "DeviceCertificate"));
         var tls = new SslStream(lockdown);
-        await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions
+        try
         {
-            TargetHost = udid,
-            ClientCertificates = [client],
-            LocalCertificateSelectionCallback = (_, _, _, _, _) => client,
-            // The device's certificate is the one in the pair record, not one a CA vouches for.
-            RemoteCertificateValidationCallback = (_, cert, _, _) => cert is not null && device.RawData.AsSpan().SequenceEqual(cert.GetRawCertData()),
-        }, ct);
+            await tls.AuthenticateAsClientAsync(new SslClientAuthenticationOptions
+            {
+                TargetHost = udid,
+                ClientCertificates = [client],
+                LocalCertificateSelectionCallback = (_, _, _, _, _) => client,
+                // The device's certificate is the one in the pair record, not one a CA vouches for.
+                RemoteCertificateValidationCallback = (_, cert, _, _) => cert is not null && device.RawData.AsSpan().SequenceEqual(cert.GetRawCertData()),
+            }, ct);
+        }
+        catch { await tls.DisposeAsync(); throw; }
         return tls;
     }
 

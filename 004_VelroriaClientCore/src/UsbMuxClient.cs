@@ -59,7 +59,9 @@ public sealed class UsbMuxClient(IPEndPoint? endpoint = null)
         ask.Add("DeviceID", deviceId);
         // usbmuxd wants the port in network byte order.
         ask.Add("PortNumber", (int)BinaryPrimitives.ReverseEndianness((ushort)port));
-        var reply = await RequestAsync(stream, ask, ct);
+        NSDictionary reply;
+        try { reply = await RequestAsync(stream, ask, ct); }
+        catch { tcp.Dispose(); throw; }
         if (reply.ObjectForKey("Number") is NSNumber n && n.ToInt() != 0)
         {
             tcp.Dispose();

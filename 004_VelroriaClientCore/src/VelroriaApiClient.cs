@@ -241,7 +241,7 @@ public sealed class VelroriaApiClient
         var all = new List<BuildDto>();
         while (all.Count < max)
         {
-            var page = await ListBuildsAsync(skip: all.Count, take: 100, ct: ct);
+            var page = await ListBuildsAsync(skip: all.Count, take: Math.Min(100, max - all.Count), ct: ct);
             all.AddRange(page.Items);
             if (page.Items.Count == 0 || all.Count >= page.Total) break;
         }

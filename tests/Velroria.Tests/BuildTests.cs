@@ -173,6 +173,12 @@ public class BuildTests(StubsFixture stubs)
     public void Remotes_become_https_where_they_can(string remote, string? https) =>
         Assert.Equal(https, GitSync.ToHttpsUrl(remote));
 
+    [Theory]
+    [InlineData("git@github.com:owner/app.git", "https://github.com/Owner/app/", true)]
+    [InlineData("https://github.com/owner/app.git-tools", "https://github.com/owner/app-tools", false)]
+    public void Remotes_are_the_same_repository_across_forms_but_not_across_names(string a, string b, bool same) =>
+        Assert.Equal(same, ProjectService.SameRepo(a, b));
+
     [Fact]
     public async Task A_failed_build_says_why_a_queued_one_cancels_and_analytics_count_both()
     {
@@ -198,6 +204,7 @@ public class BuildTests(StubsFixture stubs)
         var stats = BuildAnalytics.Compute(await app.Api.ListAllBuildsAsync(), DateTimeOffset.UtcNow, 7);
         Assert.Equal((2, 1, 1, 0d), (stats.Total, stats.Failed, stats.Cancelled, stats.SuccessRate));
         Assert.Equal("Fetching Source", AnalyticsText.Stage(stats.FailureStages.Single().Stage));
+        Assert.Single(await app.Api.ListAllBuildsAsync(max: 1));
     }
 
     [Fact]

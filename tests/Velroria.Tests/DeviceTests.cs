@@ -1,6 +1,9 @@
+using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text;
 using System.Text.Json;
 using Claunia.PropertyList;
 using Velroria.Client;
@@ -142,6 +145,8 @@ public class DeviceTests(StubsFixture stubs)
         var unsaid = await deploy.Run();
         Assert.False(unsaid.Ok);
         Assert.Equal("Several devices are connected (Ana's iPhone, Studio iPad); say which UDID to use.", unsaid.Message);
+        Assert.Equal("No iOS Device with UDID 00008110-0009 is connected. Connect it with a USB cable, unlock it and select Trust.",
+            (await deploy.Run("00008110-0009")).Message);
 
         var chosen = await deploy.Run(Pad.Udid.ToLowerInvariant());
         Assert.Equal("Studio iPad", chosen.DeviceName);
@@ -186,6 +191,51 @@ public class DeviceTests(StubsFixture stubs)
         Assert.True(outcome.Ok);
         Assert.False(outcome.Launched);
         Assert.Equal(DeviceTools.Explain("developer mode"), outcome.LaunchNote);
+    }
+
+    [Theory]
+    [InlineData("Connect")]
+    [InlineData("StartSession")]
+    public async Task A_device_connection_that_stops_midway_is_let_go(string unanswered)
+    {
+        var usbmuxd = new TcpListener(IPAddress.Loopback, 0);
+        usbmuxd.Start();
+        var lockdown = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(lockdown, Phone.Udid + ".plist"),
+            new NSDictionary { { "HostID", "host" }, { "SystemBUID", "buid" } }.ToXmlPropertyList());
+        using var cancel = new CancellationTokenSource();
+        var asking = new NativeInstaller(new UsbMuxClient((IPEndPoint)usbmuxd.LocalEndpoint), lockdown)
+            .DeveloperModeAsync(Phone.Udid, cancel.Token);
+
+        using (var list = await usbmuxd.AcceptTcpClientAsync())
+            await MuxAsync(list.GetStream(), new NSDictionary { { "DeviceList", new NSArray(new NSDictionary {
+                { "Properties", new NSDictionary { { "ConnectionType", "USB" }, { "DeviceID", 1 }, { "SerialNumber", Phone.Udid } } } }) } });
+        using var device = await usbmuxd.AcceptTcpClientAsync();
+        var s = device.GetStream();
+        await MuxAsync(s, unanswered == "Connect" ? null : new NSDictionary { { "Number", 0 } });
+        if (unanswered == "StartSession")
+        {
+            var length = new byte[4];
+            await s.ReadExactlyAsync(length);
+            await s.ReadExactlyAsync(new byte[BinaryPrimitives.ReadInt32BigEndian(length)]);
+        }
+        cancel.Cancel();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => asking);
+        Assert.Equal(0, await s.ReadAsync(new byte[16]).AsTask().WaitAsync(TimeSpan.FromSeconds(5)));
+        usbmuxd.Stop();
+    }
+
+    // Reads one usbmux request and answers it, when there is an answer.
+    private static async Task MuxAsync(Stream s, NSDictionary? reply)
+    {
+        var header = new byte[16];
+        await s.ReadExactlyAsync(header);
+        await s.ReadExactlyAsync(new byte[BinaryPrimitives.ReadInt32LittleEndian(header) - 16]);
+        if (reply is null) return;
+        var body = Encoding.UTF8.GetBytes(reply.ToXmlPropertyList());
+        BinaryPrimitives.WriteInt32LittleEndian(header, 16 + body.Length);
+        await s.WriteAsync(header.Concat(body).ToArray());
     }
 
     // ----- the rig: usbmuxd and go-ios stand-ins over one device file ---------------------------
