@@ -47,7 +47,9 @@ public sealed partial class DevicesPage : Page
             // While an operation of the page is running, the timer skips
             // this round rather than scanning inside it.
             if (_busy) return;
-            await ScanAsync();
+            _busy = true;
+            try { await ScanAsync(); }
+            finally { _busy = false; }
             Render();
         };
         Unloaded += (_, _) => _watch.Stop();

@@ -311,6 +311,7 @@ public sealed partial class ProjectPage : Page
         var legend = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
         legend.Children.Add(Swatch("Succeeded", "SystemFillColorSuccessBrush"));
         legend.Children.Add(Swatch("Failed", "SystemFillColorCriticalBrush"));
+        legend.Children.Add(Swatch("Cancelled", "TextFillColorTertiaryBrush"));
         var body = ChartBody("Builds per Day", "ChartOutcomes", grid,
             stats.PerDay.Count == 0 ? "" : $"{stats.PerDay[0].Day:d MMM}",
             stats.PerDay.Count == 0 ? "" : $"{stats.PerDay[^1].Day:d MMM}",

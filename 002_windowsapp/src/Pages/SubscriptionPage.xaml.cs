@@ -59,6 +59,7 @@ public sealed partial class SubscriptionPage : Page
             _overview = snapshot.SignedIn && snapshot.Status is not null
                 ? await AccountModel.LoadAsync(_app, snapshot)
                 : null;
+            _error.IsOpen = false;
         }
         catch (Exception ex) when (ex is VelroriaApiException or HttpRequestException)
         {
